@@ -13,7 +13,6 @@ using DeviceConnections;
 using AccessLogic.AccessCore;
 using AccessLogic.AccessEntities;
 using AccessLogic.AccessDevices;
-using DeviceConnections.Suprema;
 
 namespace AccessTrackControlManager
 {
@@ -110,14 +109,15 @@ namespace AccessTrackControlManager
         }
 
         /// <summary>
-        /// A new TCP manager is created on the same port after the old one stops, and the existing
-        /// device manager is attached to it.
+        /// A new TCP manager is created on the same port after the old one stops, and it is linked
+        /// both ways with the existing device manager.
         /// </summary>
         public void ReconnectTCPServer()
         {
             _tcpManager.StopTCPServer();
             _tcpManager = new TCP_MessagesManager(_tcpPort, this);
             _tcpManager.DeviceManager = _deviceManager;
+            _deviceManager.TCP_Manager = _tcpManager;
         }
 
         public void ReconnectDevices()

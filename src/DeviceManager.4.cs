@@ -10,14 +10,12 @@ using AccessLogic;
 using System.Globalization;
 using DeviceConnections;
 using System.Data;
-using LocalConfig;
 using System.Configuration;
 using log4net;
 using PanelDeviceConnection;
 using SupremaServer;
 using log4net.Repository.Hierarchy;
 using log4net.Core;
-using ThermalDotNet;
 
 namespace AccessTrackControlManager
 {

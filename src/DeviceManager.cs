@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Threading;
@@ -25,6 +26,135 @@ namespace AccessTrackControlManager
 {
     public partial class DeviceManager
     {
+        private AccessTrack _acTrack;
+        private Hashtable _deviceList;
+        private Hashtable _devicesKeyManagers = new Hashtable();
+        private Dictionary<string, Hashtable> _deviceDigitalInputs = new Dictionary<string, Hashtable>();
+        private Hashtable _deviceDoors = new Hashtable();
+        private Hashtable _currentMovimentDevice = new Hashtable();
+        private DateTime _lastBioMaxLastVisitorProcess = DateTime.MinValue;
+        private TCP_MessagesManager _TCP_Manager;
+        private Hashtable _pairsSensors;
+
+        /// <summary>
+        /// Reloads the devices from the database, with their doors, and connects every enabled one.
+        /// </summary>
+        public DeviceManager(AccessTrack acTrack)
+        {
+            _acTrack = acTrack;
+            _acTrack.Devs.LoadDevices();
+            _deviceList = _acTrack.Devs.AllDevices;
+
+            foreach (DataRow row in _acTrack.Devs.DtDevices.Rows)
+            {
+                string idDevice = row["idDevices"].ToString();
+                DeviceConnection device = (DeviceConnection)_deviceList[idDevice];
+
+                _deviceDoors[idDevice] = Doors.LoadDeviceDoors(idDevice);
+                _currentMovimentDevice[idDevice] = Doors.DoorMovType.Entry;
+                _deviceDigitalInputs[idDevice] = new Hashtable();
+
+                if (device.Enable)
+                {
+                    device.ConnectEthernet();
+                    _acTrack.AccessLogger.Info(string.Format("Device {0} ({1}:{2}) {3}", device.Name, device.Ip, device.Port,
+                                                             device.Connected ? "connected" : "not connected"));
+                }
+            }
+
+            BuildPairsSensors();
+        }
+
+        public Hashtable DeviceList
+        {
+            get { return _deviceList; }
+        }
+
+        public void DisconnectAllDevices()
+        {
+            foreach (DeviceConnection device in _deviceList.Values)
+            {
+                if (device.Connected)
+                {
+                    UpdateDeviceLastCommunication(device.IdDevice);
+                    device.Disconnect();
+                }
+            }
+        }
+
+        public void SetDeviceTime(string idDevice)
+        {
+            throw new NotImplementedException();
+        }
+
+        public string ConnectDevice(string idDevice, bool force)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool DelLog(string idDevice, out string message)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool AddInbioMultiCard(string idDevice, string number, string userNumber, string funKey, string lockSetting,
+                                      string privilege, string verifyType, string cardID, out string message)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void CheckDevices()
+        {
+            throw new NotImplementedException();
+        }
+
+        public void CheckAccessZoneCapacity(string idDevice, string idAccessZones)
+        {
+            throw new NotImplementedException();
+        }
+
+        private void UpdateDeviceLastCommunication(string idDevice)
+        {
+            new Devices().UpdateLastCommunication(idDevice);
+        }
+
+        private void UpdatePanelsText(string idDevices, string text, ParkingLots parkingLot)
+        {
+            throw new NotImplementedException();
+        }
+
+        private bool SetUserScheduleInDevice(string idTimeZone, string idEmployee, string idDevice)
+        {
+            throw new NotImplementedException();
+        }
+
+        private void RegisterEmployeeMoviment(Employees objEmp, int enrollNumber, DateTime movimentDate, string idDevice, Doors accessDoor,
+                                              int verifyMethod, int doorID, int eventType, string workCode)
+        {
+            throw new NotImplementedException();
+        }
+
+        private void RegisterVisitorMoviment(Visitors objVis, DateTime movimentDate, int enrollNumber, string idDevice, Doors accessDoor,
+                                             int verifyMethod, string cardNumber, int doorID)
+        {
+            throw new NotImplementedException();
+        }
+
+        private void RegisterProcessedEmployeeMoviment(out TCP_Messages.ServerToClientMessages.OnlineMoviments_SC message, int enrollNumber,
+                                                       DateTime movimentDate, string idDevice, int verifyMethod, Doors accessDoor,
+                                                       bool accessDoneByDoor, Employees objEmp, DeviceConnection objDevice, string deviceName,
+                                                       bool mustOpenCloseDoor, bool mustCheckAccessSchedules, string commonIdDevice,
+                                                       bool playSirene, SirenePlayer sirenePlay, int doorID, int tnaEvent, int eventType,
+                                                       int attState, string workCode)
+        {
+            throw new NotImplementedException();
+        }
+
+        private void TryPlaySirene(string idDevice, Hashtable digitalInput)
+        {
+            throw new NotImplementedException();
+        }
+
         #region Private Methods
 
         /// <summary>

@@ -1,0 +1,25 @@
+using System;
+using System.Collections;
+using System.Data;
+using AccessLogic.AccessCore;
+
+namespace AccessLogic.AccessEntities
+{
+    public class Cards
+    {
+        public DataTable GetEmployeeRFID_Card(string idEmployee)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void AddRFID_Card(int employeeNumber, string cardNumber, bool active, string idDevicesType, string cardData, int cardType, int customID, string numberIntegration)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void ReturnCard(ArrayList cards, string cardNumber, string idVisitor, string idVisitorCardRequisition)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

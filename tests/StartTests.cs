@@ -1,0 +1,115 @@
+using System.Reflection;
+using System.Text;
+using AccessTrackControlManager;
+using Xunit;
+
+namespace Tests
+{
+    public class StartTests
+    {
+        public StartTests()
+        {
+            TestDatabase.Reset();
+        }
+
+        [Fact]
+        public void StartConnectsEnabledTerminalsOnly()
+        {
+            using (Terminal enabled = new Terminal())
+            using (Terminal disabled = new Terminal())
+            {
+                TestDatabase.AddDevice("1", enabled.Port);
+                TestDatabase.AddDevice("2", disabled.Port, enable: false);
+                TestDatabase.AddDevice("3", ManagerHost.FreePort());
+
+                using (ManagerHost host = new ManagerHost())
+                {
+                    Assert.True(enabled.Accept());
+                    Assert.False(disabled.Accept(500));
+                    Assert.Equal(3, host.DeviceManager.DeviceList.Count);
+                }
+            }
+        }
+
+        [Fact]
+        public void BroadcastReachesClientsThatRemain()
+        {
+            using (ManagerHost host = new ManagerHost())
+            using (LinePeer gone = LinePeer.ConnectTo(host.TcpPort))
+            using (LinePeer client = LinePeer.ConnectTo(host.TcpPort))
+            {
+                gone.Send("Hello");
+                client.Send("Hello");
+                Assert.Equal("ERR Hello", gone.ReadLine());
+                Assert.Equal("ERR Hello", client.ReadLine());
+                gone.Dispose();
+                host.Run(form => host.Field<TCP_MessagesManager>(form, "_tcpManager").BroadCastMessage(Encoding.UTF8.GetBytes("first\n")));
+                host.Run(form => host.Field<TCP_MessagesManager>(form, "_tcpManager").BroadCastMessage(Encoding.UTF8.GetBytes("second\n")));
+
+                Assert.Equal("first", client.ReadLine());
+                Assert.Equal("second", client.ReadLine());
+            }
+        }
+
+        [Fact]
+        public void RequestLineRunsFormOperation()
+        {
+            using (Terminal terminal = new Terminal())
+            {
+                TestDatabase.AddDevice("1", terminal.Port);
+                using (ManagerHost host = new ManagerHost())
+                using (LinePeer client = LinePeer.ConnectTo(host.TcpPort))
+                {
+                    Assert.True(terminal.Accept());
+                    client.Send("ReconnectDevices");
+                    Assert.Equal("OK ReconnectDevices", client.ReadLine());
+                    Assert.True(terminal.Connection.IsClosed());
+                    Assert.True(terminal.Accept());
+
+                    client.Send("Close");
+                    Assert.Equal("ERR Close", client.ReadLine());
+                }
+            }
+        }
+
+        [Fact]
+        public void ReleaseAllDevicesClosesTerminalConnections()
+        {
+            using (Terminal terminal = new Terminal())
+            {
+                TestDatabase.AddDevice("1", terminal.Port);
+                using (ManagerHost host = new ManagerHost())
+                using (LinePeer client = LinePeer.ConnectTo(host.TcpPort))
+                {
+                    Assert.True(terminal.Accept());
+                    client.Send("ReleaseAllDevices");
+                    Assert.Equal("OK ReleaseAllDevices", client.ReadLine());
+                    Assert.True(terminal.Connection.IsClosed());
+                }
+            }
+        }
+
+        [Fact]
+        public void MovementsReachClientsAfterReconnectTCPServer()
+        {
+            using (ManagerHost host = new ManagerHost())
+            {
+                using (LinePeer client = LinePeer.ConnectTo(host.TcpPort))
+                {
+                    client.Send("ReconnectTCPServer");
+                    Assert.Equal("OK ReconnectTCPServer", client.ReadLine());
+                    Assert.True(client.IsClosed());
+                }
+
+                using (LinePeer client = LinePeer.ConnectTo(host.TcpPort))
+                {
+                    client.Send("Unknown");
+                    Assert.Equal("ERR Unknown", client.ReadLine());
+                    typeof(DeviceManager).GetMethod("broadcastTCPMessage", BindingFlags.NonPublic | BindingFlags.Instance)
+                                         .Invoke(host.DeviceManager, new object[] { Encoding.UTF8.GetBytes("movement\n") });
+                    Assert.Equal("movement", client.ReadLine());
+                }
+            }
+        }
+    }
+}
