@@ -53,6 +53,8 @@ namespace AccessTrackControlManager
                 _deviceDoors[idDevice] = Doors.LoadDeviceDoors(idDevice);
                 _currentMovimentDevice[idDevice] = Doors.DoorMovType.Entry;
                 _deviceDigitalInputs[idDevice] = new Hashtable();
+                device.OnVerify += device_OnVerifyUser;
+                device.OnTicket += device_OnTicket;
 
                 if (device.Enable)
                 {
@@ -63,6 +65,45 @@ namespace AccessTrackControlManager
             }
 
             BuildPairsSensors();
+        }
+
+        /// <summary>
+        /// A person verified at a terminal (or a card no stored user holds: enroll number -1).
+        /// </summary>
+        private void device_OnVerifyUser(DeviceConnection device, int enrollNumber, int verifyMode, int attState, int doorID,
+                                         int eventType, string workCode, string cardNumber)
+        {
+            try
+            {
+                Hashtable doors = (Hashtable)_deviceDoors[device.IdDevice];
+                Doors accessDoor = doors.ContainsKey(doorID) ? (Doors)doors[doorID] : GetFirstDeviceDoor(device.IdDevice);
+                ProcessNewMoviment(attState, enrollNumber, device.IdDevice, device.Ip, DateTime.Now, device.Name, verifyMode, accessDoor,
+                                   doors.Count > 0, new CardRequisition { CardNumber = cardNumber }, _deviceDigitalInputs[device.IdDevice],
+                                   device.IdDevice, doorID, 0, eventType, workCode);
+            }
+            catch (Exception ex)
+            {
+                _acTrack.AccessLogger.Error("device_OnVerifyUser error: " + ex.Message, ex);
+            }
+        }
+
+        /// <summary>
+        /// An external ticket read at a terminal: valid when it is one of today's printed visitor tickets.
+        /// </summary>
+        private void device_OnTicket(DeviceConnection device, string ticketNumber)
+        {
+            try
+            {
+                Hashtable doors = (Hashtable)_deviceDoors[device.IdDevice];
+                bool validTicket = new Visitors().IsTodayPrintedTicket(ticketNumber);
+                ProcessExternalMoviment(validTicket, ticketNumber, device.IdDevice, device.Ip, DateTime.Now, device.Name, 0,
+                                        GetFirstDeviceDoor(device.IdDevice), doors.Count > 0, new CardRequisition { CardNumber = ticketNumber },
+                                        _deviceDigitalInputs[device.IdDevice], device.IdDevice);
+            }
+            catch (Exception ex)
+            {
+                _acTrack.AccessLogger.Error("device_OnTicket error: " + ex.Message, ex);
+            }
         }
 
         public Hashtable DeviceList
@@ -128,16 +169,34 @@ namespace AccessTrackControlManager
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// Records a movement without deciding: the type the terminal reported, else granted.
+        /// </summary>
         private void RegisterEmployeeMoviment(Employees objEmp, int enrollNumber, DateTime movimentDate, string idDevice, Doors accessDoor,
                                               int verifyMethod, int doorID, int eventType, string workCode)
         {
-            throw new NotImplementedException();
+            objEmp.EmpMoviments = new EmployeeMoviments(objEmp.IdEmployees, movimentDate.Day, movimentDate.Month, movimentDate.Year, movimentDate,
+                                                        accessDoor.MovimentType != "-1" ? accessDoor.MovimentType : Parameters.oidMovimentsTypeAccessGranted,
+                                                        verifyMethod.ToString(), workCode, false, "", accessDoor, Moviments.GetDoorDirection(accessDoor),
+                                                        doorID, true, false, eventType, idDevice);
+            objEmp.EmpMoviments.AddMoveDB();
         }
 
         private void RegisterVisitorMoviment(Visitors objVis, DateTime movimentDate, int enrollNumber, string idDevice, Doors accessDoor,
                                              int verifyMethod, string cardNumber, int doorID)
         {
-            throw new NotImplementedException();
+            objVis.LoadVisitorData(enrollNumber);
+            objVis.VisitorMovs = new VisitorMoviments
+            {
+                IdVisitor = objVis.IdVisitors,
+                Number = enrollNumber,
+                MovimentDate = movimentDate,
+                MovimentType = accessDoor.MovimentType != "-1" ? accessDoor.MovimentType : Parameters.oidMovimentsTypeAccessGranted,
+                MovimentsDirectionType = Moviments.GetDoorDirection(accessDoor),
+                IdDevice = idDevice,
+                IdDoor = accessDoor.IdDoor
+            };
+            objVis.VisitorMovs.AddMoveDB();
         }
 
         private void RegisterProcessedEmployeeMoviment(out TCP_Messages.ServerToClientMessages.OnlineMoviments_SC message, int enrollNumber,
@@ -147,12 +206,69 @@ namespace AccessTrackControlManager
                                                        bool playSirene, SirenePlayer sirenePlay, int doorID, int tnaEvent, int eventType,
                                                        int attState, string workCode)
         {
-            throw new NotImplementedException();
+            _acTrack.AccessLogger.Debug("RegisterProcessedEmployeeMoviment");
+            bool accessGranted = true;
+
+            if (Devices.IsParkingLotControler(_acTrack.Devs.DtDevices, idDevice))
+            {
+                ParkingLots parkingLot = new ParkingLots();
+                parkingLot.LoadParkingLotsDataByDevice(idDevice);
+
+                if (parkingLot.ActualOcupation > parkingLot.MaxCapacity)
+                {
+                    _acTrack.AccessLogger.Debug("Parking Lot actual ocupation " + parkingLot.ActualOcupation + " > " + parkingLot.MaxCapacity);
+                    accessGranted = false;
+                }
+            }
+
+            if (accessGranted)
+            {
+                accessGranted = objEmp.HasEmployeeAccess(enrollNumber, idDevice, movimentDate, verifyMethod, accessDoor, _acTrack.Param.AllowAccessOnHolidays,
+                                                         accessDoneByDoor, _acTrack.Param.ToleranceEntry, _acTrack.Param.ToleranceOut,
+                                                         mustCheckAccessSchedules, _acTrack.Param.IsAntiPassback, doorID, eventType, workCode);
+            }
+
+            if (accessDoor.DoorMovimentType == Parameters.oidDoorMovimentTypeExit && _acTrack.Param.ParkingLotManager && Devices.IsParkingLotControler(_acTrack.Devs.DtDevices, idDevice) && accessGranted)
+            {
+                TryPlaySirene(idDevice, _deviceDigitalInputs[idDevice]);
+            }
+
+            if (mustOpenCloseDoor)
+            {
+                if (accessGranted)
+                {
+                    _acTrack.Devs.GrantAccess(idDevice, objDevice, accessDoor.RelayNumber, Devices.IsManualClosing(_acTrack.Devs.DtDevices, idDevice), -1);
+                }
+                else
+                {
+                    _acTrack.Devs.DenyAccess(idDevice, objDevice, accessDoor.RelayDenyNumber);
+                }
+            }
+
+            message = new TCP_Messages.ServerToClientMessages.OnlineMoviments_SC(movimentDate.ToString("yyyy-MM-dd HH:mm:ss"),
+                                                                                 enrollNumber.ToString(),
+                                                                                 objEmp.Name,
+                                                                                 Moviments.GetMovimentTypeStr(objEmp.EmpMoviments.MovimentType),
+                                                                                 deviceName,
+                                                                                 accessDoor.DoorName,
+                                                                                 Moviments.GetMovimentDirectionStr(objEmp.EmpMoviments.MovimentsDirectionType),
+                                                                                 objEmp.EmpMoviments.InfoString,
+                                                                                 objEmp.EmpMoviments.MovimentType,
+                                                                                 accessDoor.IdDoor);
         }
 
+        /// <summary>
+        /// Plays the emergency door sound, unless the emergency sensor input shows the siren on already.
+        /// </summary>
         private void TryPlaySirene(string idDevice, Hashtable digitalInput)
         {
-            throw new NotImplementedException();
+            int sensor = GetEmergencyDoorSensor();
+            if (digitalInput.ContainsKey(sensor) && Convert.ToBoolean(digitalInput[sensor]))
+            {
+                _acTrack.AccessLogger.Debug("Sirene already playing on device " + idDevice);
+                return;
+            }
+            new SirenePlayer().Play(GetEmergencyDoorSound());
         }
 
         #region Private Methods

@@ -1,12 +1,11 @@
-using System;
-
 namespace AccessTrackControlManager.AccessCore
 {
+    /// <summary>Plays the emergency siren of a parking exit.</summary>
     public class SirenePlayer
     {
         public void Play(string soundFile)
         {
-            throw new NotImplementedException();
+            SoundManager.Play(soundFile);
         }
     }
 }

@@ -11,12 +11,18 @@ CREATE TABLE Devices (idDevices varchar(50) PRIMARY KEY, name varchar(100), ip v
   parkingLotControler bit DEFAULT '0', getFingerPrints bit DEFAULT '0', getFaces bit DEFAULT '0', getPalms bit DEFAULT '0',
   isTimeZoneDevice bit DEFAULT '0', lcdMessage varchar(100), lastCommunication datetime);
 CREATE TABLE Doors (idDoors int PRIMARY KEY, idDevices varchar(50), doorNumber int, doorName varchar(100), doorMovimentType varchar(50),
-  relayNumber int, relayDenyNumber int);
+  relayNumber int, relayDenyNumber int, sound varchar(200));
 CREATE TABLE CommandsDevicesType (idCommandsDevicesType varchar(50) PRIMARY KEY, name varchar(100));
 CREATE TABLE Employees (idEmployees varchar(50) PRIMARY KEY, number int, name varchar(100));
 CREATE TABLE Visitors (idVisitors varchar(50) PRIMARY KEY, number int, name varchar(100));
 CREATE TABLE DevicesEmployees (idDevices varchar(50), idEmployees varchar(50));
 CREATE TABLE DevicesVisitors (idDevices varchar(50), idVisitors varchar(50));
+CREATE TABLE Moviments (idMoviments varchar(50) PRIMARY KEY, idEmployees varchar(50), idVisitors varchar(50), number int,
+  movimentDate datetime, idMovimentsType varchar(50), idMovimentsDirection varchar(50), idDevices varchar(50), idDoors int, infoString varchar(200));
+CREATE TABLE VisitorsAssociations (idVisitors varchar(50), idVisitorsUnder varchar(50));
+CREATE TABLE VisitorsPrintTickets (ticketNumber varchar(50), printDate datetime);
+CREATE TABLE ParkingLotsDevices (idParkingLots varchar(50), idDevices varchar(50));
+CREATE TABLE Holidays (holidayDate datetime);
 
 INSERT INTO Parameters VALUES ('0', '00:00', '0', '0', '0', '0', '0', '0', 0, 0);
 INSERT INTO Users VALUES ('00000000-0000-0000-0000-000000000001', 'AccessTrackControlManager');

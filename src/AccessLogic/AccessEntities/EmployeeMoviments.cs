@@ -4,11 +4,16 @@ using AccessLogic.AccessDevices;
 
 namespace AccessLogic.AccessEntities
 {
+    /// <summary>An employee's movement at a door, stored as a Moviments row by AddMoveDB.</summary>
     public class EmployeeMoviments
     {
+        public string IdEmployee { get; set; }
+        public DateTime MovimentDate { get; set; }
         public string MovimentType { get; set; } = "";
         public string MovimentsDirectionType { get; set; } = "";
         public string InfoString { get; set; } = "";
+        public string IdDevice { get; set; }
+        public int IdDoor { get; set; }
 
         public EmployeeMoviments()
         {
@@ -18,12 +23,18 @@ namespace AccessLogic.AccessEntities
                                  string idVerifyMethod, string workCode, bool manual, string infoString, Doors door,
                                  string idMovimentsDirection, int doorID, bool accessDoneByDoor, bool reset, int eventType, string idDevice)
         {
-            throw new NotImplementedException();
+            IdEmployee = idEmployee;
+            MovimentDate = movimentDate;
+            MovimentType = idMovimentsType;
+            InfoString = infoString;
+            IdDoor = door.IdDoor;
+            MovimentsDirectionType = idMovimentsDirection;
+            IdDevice = idDevice;
         }
 
         public void AddMoveDB()
         {
-            throw new NotImplementedException();
+            Moviments.AddMoviment(IdEmployee, null, null, MovimentDate, MovimentType, MovimentsDirectionType, IdDevice, IdDoor, InfoString);
         }
     }
 }

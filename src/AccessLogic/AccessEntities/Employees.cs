@@ -8,7 +8,10 @@ namespace AccessLogic.AccessEntities
 {
     public class Employees
     {
+        public string IdEmployees { get; set; } = "";
         public string Name { get; set; } = "";
+        public bool Enable { get; set; }
+        public bool HasAccess { get; set; }
         public EmployeeMoviments EmpMoviments { get; set; } = new EmployeeMoviments();
 
         public DataTable GetEmployee(string idEmployee, bool onlyEnabled)
@@ -28,9 +31,10 @@ namespace AccessLogic.AccessEntities
             return id == null ? "-1" : id.ToString();
         }
 
+        /// <summary>Every employee, with its id in the column "id".</summary>
         public DataTable GetAllEmployees(string filter)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT idEmployees AS id, number, name FROM Employees ORDER BY number");
         }
 
         public DataTable GetEmployeesDetailAccess(string filter)
@@ -125,9 +129,17 @@ namespace AccessLogic.AccessEntities
             throw new NotImplementedException();
         }
 
+        /// <summary>Loads the employee with that number; an unknown number leaves IdEmployees "".</summary>
         public void LoadEmployeeData(int number)
         {
-            throw new NotImplementedException();
+            DataTable employee = DataBase.Query("SELECT * FROM Employees WHERE number = @number", "@number", number);
+            if (employee.Rows.Count > 0)
+            {
+                IdEmployees = employee.Rows[0]["idEmployees"].ToString();
+                Name = employee.Rows[0]["name"].ToString();
+                Enable = Convert.ToBoolean(employee.Rows[0]["enable"]);
+                HasAccess = Convert.ToBoolean(employee.Rows[0]["hasAccess"]);
+            }
         }
 
         public bool HasEmployeeAccess(int number, string idDevice, DateTime movimentDate, int verifyMethod, Doors accessDoor,

@@ -11,24 +11,59 @@ namespace AccessLogic.AccessEntities
             EmployeeNotExists
         }
 
+        /// <summary>The text shown to clients for a movement type oid.</summary>
         public static string GetMovimentTypeStr(string movimentType)
         {
-            throw new NotImplementedException();
+            if (movimentType == Parameters.oidMovimentsTypeAccessGranted)
+                return "Acesso permitido";
+            if (movimentType == Parameters.oidMovimentsTypeAccessDenied)
+                return "Acesso negado";
+            return "";
         }
 
+        /// <summary>The text shown to clients for a movement direction or door movement type oid.</summary>
         public static string GetMovimentDirectionStr(string movimentDirectionType)
         {
-            throw new NotImplementedException();
+            if (movimentDirectionType == Parameters.oidMovimentsDirectionEntry || movimentDirectionType == Parameters.oidDoorMovimentTypeEntry)
+                return "Entrada";
+            if (movimentDirectionType == Parameters.oidMovimentsDirectionExit || movimentDirectionType == Parameters.oidDoorMovimentTypeExit)
+                return "Saída";
+            return "";
         }
 
         public static string GetMovInfoString(MovInfoString info)
         {
-            throw new NotImplementedException();
+            return "Utilizador inexistente";
+        }
+
+        /// <summary>The movement direction oid of a movement made through that door.</summary>
+        public static string GetDoorDirection(AccessDevices.Doors door)
+        {
+            return door.DoorMovimentType == Parameters.oidDoorMovimentTypeExit ? Parameters.oidMovimentsDirectionExit : Parameters.oidMovimentsDirectionEntry;
+        }
+
+        public static void AddMoviment(string idEmployee, string idVisitor, object number, DateTime movimentDate, string idMovimentsType,
+                                       string idMovimentsDirection, string idDevice, int idDoor, string infoString)
+        {
+            DataBase.Execute("INSERT INTO Moviments (idMoviments, idEmployees, idVisitors, number, movimentDate, idMovimentsType, idMovimentsDirection, idDevices, idDoors, infoString) " +
+                             "VALUES (@id, @idEmployee, @idVisitor, @number, @date, @type, @direction, @idDevice, @idDoor, @info)",
+                             "@id", Guid.NewGuid().ToString(), "@idEmployee", idEmployee, "@idVisitor", idVisitor, "@number", number,
+                             "@date", movimentDate, "@type", idMovimentsType, "@direction", idMovimentsDirection, "@idDevice", idDevice,
+                             "@idDoor", idDoor, "@info", infoString);
+        }
+
+        /// <summary>The direction of the person's last granted movement, "" when there is none.</summary>
+        public static string GetLastGrantedDirection(string idEmployee, string idVisitor)
+        {
+            DataTable last = DataBase.Query("SELECT idMovimentsDirection FROM Moviments WHERE (idEmployees = @idEmployee OR idVisitors = @idVisitor) " +
+                                            "AND idMovimentsType = @granted ORDER BY movimentDate DESC",
+                                            "@idEmployee", idEmployee, "@idVisitor", idVisitor, "@granted", Parameters.oidMovimentsTypeAccessGranted);
+            return last.Rows.Count > 0 ? last.Rows[0]["idMovimentsDirection"].ToString() : "";
         }
 
         public DataTable GetMovimentByEmployeeAndDate(string idEmployee, DateTime date)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT * FROM Moviments WHERE idEmployees = @idEmployee AND movimentDate = @date", "@idEmployee", idEmployee, "@date", date);
         }
 
         public DataTable GetMovimentsFromDevice(string idDevice, bool all)

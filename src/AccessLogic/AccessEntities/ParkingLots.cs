@@ -14,9 +14,16 @@ namespace AccessLogic.AccessEntities
             throw new NotImplementedException();
         }
 
+        /// <summary>Loads the parking lot whose entries and exits the device controls.</summary>
         public void LoadParkingLotsDataByDevice(string idDevice)
         {
-            throw new NotImplementedException();
+            DataTable lot = DataBase.Query("SELECT p.maxCapacity, p.actualOcupation FROM ParkingLots p JOIN ParkingLotsDevices d ON d.idParkingLots = p.idParkingLots " +
+                                           "WHERE d.idDevices = @idDevice", "@idDevice", idDevice);
+            if (lot.Rows.Count > 0)
+            {
+                MaxCapacity = Convert.ToInt32(lot.Rows[0]["maxCapacity"]);
+                ActualOcupation = Convert.ToInt32(lot.Rows[0]["actualOcupation"]);
+            }
         }
     }
 }

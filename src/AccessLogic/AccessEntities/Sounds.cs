@@ -8,9 +8,11 @@ namespace AccessLogic.AccessEntities
         /// <summary>The sound file of the door loaded by LoadDoorSound.</summary>
         public string SoundFile { get; set; }
 
+        /// <summary>True when the door has a sound file.</summary>
         public bool LoadDoorSound(int idDoor)
         {
-            throw new NotImplementedException();
+            SoundFile = Convert.ToString(DataBase.Scalar("SELECT sound FROM Doors WHERE idDoors = @idDoor", "@idDoor", idDoor));
+            return !string.IsNullOrEmpty(SoundFile);
         }
     }
 }

@@ -32,7 +32,7 @@ namespace AccessLogic.AccessEntities
 
         public DataTable GetVisitor(string idVisitors, bool onlyEnabled)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT * FROM Visitors WHERE idVisitors = @idVisitors", "@idVisitors", idVisitors);
         }
 
         public DataTable GetVisitorFromNumber(int number, bool onlyEnabled)
@@ -45,9 +45,10 @@ namespace AccessLogic.AccessEntities
             throw new NotImplementedException();
         }
 
+        /// <summary>The visitors associated under a master visitor.</summary>
         public DataTable GetVisitorsAssociationsUnder(string idVisitors)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT idVisitorsUnder FROM VisitorsAssociations WHERE idVisitors = @idVisitors", "@idVisitors", idVisitors);
         }
 
         public void LoadVisGroupsSchedules(DateTime date)
@@ -79,7 +80,13 @@ namespace AccessLogic.AccessEntities
 
         public void DeleteVisitorsPrintTickets()
         {
-            throw new NotImplementedException();
+            DataBase.Execute("DELETE FROM VisitorsPrintTickets");
+        }
+
+        public bool IsTodayPrintedTicket(string ticketNumber)
+        {
+            return Convert.ToInt32(DataBase.Scalar("SELECT COUNT(*) FROM VisitorsPrintTickets WHERE ticketNumber = @ticket AND printDate >= @today",
+                                                   "@ticket", ticketNumber, "@today", DateTime.Today)) > 0;
         }
 
         public bool HasVisitorAccess(int number, string idDevice, DateTime movimentDate, int verifyMethod, Doors accessDoor,
