@@ -13,10 +13,32 @@ CREATE TABLE Devices (idDevices varchar(50) PRIMARY KEY, name varchar(100), ip v
 CREATE TABLE Doors (idDoors int PRIMARY KEY, idDevices varchar(50), doorNumber int, doorName varchar(100), doorMovimentType varchar(50),
   relayNumber int, relayDenyNumber int);
 CREATE TABLE CommandsDevicesType (idCommandsDevicesType varchar(50) PRIMARY KEY, name varchar(100));
-CREATE TABLE Employees (idEmployees varchar(50) PRIMARY KEY, number int, name varchar(100));
-CREATE TABLE Visitors (idVisitors varchar(50) PRIMARY KEY, number int, name varchar(100));
+CREATE TABLE Employees (idEmployees varchar(50) PRIMARY KEY, number int, name varchar(100), deviceName varchar(100),
+  password varchar(50), privilege int DEFAULT 0, enable bit DEFAULT '1', hasAccess bit DEFAULT '1', idGroups varchar(50), idTimeZones varchar(50));
+CREATE TABLE Visitors (idVisitors varchar(50) PRIMARY KEY, number int, name varchar(100), password varchar(50), enable bit DEFAULT '1',
+  idVisitorCardRequisition varchar(50));
 CREATE TABLE DevicesEmployees (idDevices varchar(50), idEmployees varchar(50));
 CREATE TABLE DevicesVisitors (idDevices varchar(50), idVisitors varchar(50));
+CREATE TABLE Cards (idCards varchar(50) PRIMARY KEY, idEmployees varchar(50), number varchar(50), active bit DEFAULT '1', customID int DEFAULT 0,
+  numberIntegration varchar(50));
+CREATE TABLE EmployeesTags (idEmployeesTags varchar(50) PRIMARY KEY, idEmployees varchar(50), number varchar(50));
+CREATE TABLE EmployeesDependencies (idEmployeesDependencies varchar(50) PRIMARY KEY, idEmployees varchar(50), indexNumber int, number varchar(50));
+CREATE TABLE VisitorCardRequisition (idVisitorCardRequisition varchar(50) PRIMARY KEY, idVisitors varchar(50), cardNumber varchar(50));
+CREATE TABLE FingerPrints (idFingerPrints varchar(50) PRIMARY KEY, idEmployees varchar(50), idVisitors varchar(50), fingerIndex int,
+  template varbinary(max));
+CREATE TABLE Faces (idFaces varchar(50) PRIMARY KEY, idEmployees varchar(50), faceIndex int, template varbinary(max));
+CREATE TABLE VisitorsGroups (idVisitors varchar(50), idGroups varchar(50));
+CREATE TABLE TimeZones (idTimeZones varchar(50) PRIMARY KEY, numberTimeZones int, startTime varchar(5), endTime varchar(5));
+CREATE TABLE Schedules (idSchedules varchar(50) PRIMARY KEY, idEmployees varchar(50), idVisitors varchar(50), idGroups varchar(50),
+  idDevices varchar(50), idTimeZones varchar(50), startDate datetime, endDate datetime);
+CREATE TABLE DevicesRestrictTimeZones (idDevices varchar(50), idTimeZones varchar(50));
+CREATE TABLE AccessZones (idAccessZones varchar(50) PRIMARY KEY, code varchar(50), enable bit DEFAULT '1');
+CREATE TABLE AccessZonesDevices (idAccessZones varchar(50), idDevices varchar(50));
+CREATE TABLE EmployeesToDelete (number int);
+CREATE TABLE EmployeesToReactivate (number int);
+CREATE TABLE UsersToProcess (idUsersToProcess varchar(50) PRIMARY KEY, card varchar(50), code varchar(50), activeOrDisable int,
+  processed bit DEFAULT '0', status varchar(200));
+CREATE TABLE POSUsers (idEmployees varchar(50), number int, name varchar(100), card varchar(50));
 
 INSERT INTO Parameters VALUES ('0', '00:00', '0', '0', '0', '0', '0', '0', 0, 0);
 INSERT INTO Users VALUES ('00000000-0000-0000-0000-000000000001', 'AccessTrackControlManager');

@@ -7,9 +7,11 @@ namespace AccessLogic.AccessEntities
     {
         public int NumberTimeZones { get; set; }
 
+        /// <summary>Loads the number the terminals know the time zone by; 0 when there is no such time zone.</summary>
         public void LoadAccessTimeZone(string idTimeZones)
         {
-            throw new NotImplementedException();
+            object number = DataBase.Scalar("SELECT numberTimeZones FROM TimeZones WHERE idTimeZones = @id", "@id", idTimeZones);
+            NumberTimeZones = number == null ? 0 : Convert.ToInt32(number);
         }
     }
 }

@@ -11,7 +11,7 @@ namespace AccessLogic.AccessEntities
 
         public DataTable GetVisitorCardRequisition(string idVisitorCardRequisition)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT * FROM VisitorCardRequisition WHERE idVisitorCardRequisition = @id", "@id", idVisitorCardRequisition);
         }
 
         public string AddVisitorRFIDcardRequisition(string cardNumber, DateTime date, string idVisitor, string idDevicesType, string cardData, int customID, DateTime expireDate)

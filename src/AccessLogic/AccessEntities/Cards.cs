@@ -9,7 +9,7 @@ namespace AccessLogic.AccessEntities
     {
         public DataTable GetEmployeeRFID_Card(string idEmployee)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT * FROM Cards WHERE idEmployees = @id ORDER BY idCards", "@id", idEmployee);
         }
 
         public void AddRFID_Card(int employeeNumber, string cardNumber, bool active, string idDevicesType, string cardData, int cardType, int customID, string numberIntegration)

@@ -11,14 +11,20 @@ namespace AccessLogic.AccessEntities
         public string Name { get; set; } = "";
         public EmployeeMoviments EmpMoviments { get; set; } = new EmployeeMoviments();
 
+        /// <summary>The condition the onlyEnabled flag of the person lookups adds (parameter @enable).</summary>
+        internal static string Enabled(bool onlyEnabled)
+        {
+            return onlyEnabled ? " AND enable = @enable" : "";
+        }
+
         public DataTable GetEmployee(string idEmployee, bool onlyEnabled)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT * FROM Employees WHERE idEmployees = @id" + Enabled(onlyEnabled), "@id", idEmployee, "@enable", true);
         }
 
         public DataTable GetEmployeeFromNumber(int number, bool onlyEnabled)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT * FROM Employees WHERE number = @number" + Enabled(onlyEnabled), "@number", number, "@enable", true);
         }
 
         /// <summary>The id of the employee with that number, "-1" when there is none.</summary>
@@ -33,69 +39,82 @@ namespace AccessLogic.AccessEntities
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// Per employee (all when filter is "", else the one with that id): idEmployees, number,
+        /// privilege and whether it has a password, an active card and a fingerprint.
+        /// </summary>
         public DataTable GetEmployeesDetailAccess(string filter)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT idEmployees, number, privilege, " +
+                                  "CASE WHEN password IS NULL OR password = '' THEN @no ELSE @yes END AS password, " +
+                                  "CASE WHEN EXISTS (SELECT * FROM Cards c WHERE c.idEmployees = e.idEmployees AND c.active = @yes) THEN @yes ELSE @no END AS card, " +
+                                  "CASE WHEN EXISTS (SELECT * FROM FingerPrints f WHERE f.idEmployees = e.idEmployees) THEN @yes ELSE @no END AS fingerPrint " +
+                                  "FROM Employees e WHERE @filter = '' OR idEmployees = @filter ORDER BY number",
+                                  "@yes", true, "@no", false, "@filter", filter);
         }
 
         public DataTable GetEmployeeByRfidCardNumber(string card, bool onlyEnabled)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT * FROM Employees WHERE idEmployees IN (SELECT idEmployees FROM Cards WHERE number = @card)" + Enabled(onlyEnabled),
+                                  "@card", card, "@enable", true);
         }
 
         public DataTable GetTagOfEmployee(string idEmployee)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT number FROM EmployeesTags WHERE idEmployees = @id ORDER BY idEmployeesTags", "@id", idEmployee);
         }
 
         public DataTable GetEmployeesDependencies(string idEmployee)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT indexNumber, number FROM EmployeesDependencies WHERE idEmployees = @id ORDER BY indexNumber", "@id", idEmployee);
         }
 
         public string GetEmployeeGroupFromNumber(int number)
         {
-            throw new NotImplementedException();
+            object idGroups = DataBase.Scalar("SELECT idGroups FROM Employees WHERE number = @number", "@number", number);
+            return idGroups == null ? "" : idGroups.ToString();
         }
 
         public DataTable DB_GetEmployeeTimeZone(string idEmployee)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT idTimeZones AS idTimezones FROM Employees WHERE idEmployees = @id", "@id", idEmployee);
         }
 
         public void UpdateEmployee(string idEmployee, bool hasAccess)
         {
-            throw new NotImplementedException();
+            DataBase.Execute("UPDATE Employees SET hasAccess = @hasAccess WHERE idEmployees = @id", "@hasAccess", hasAccess, "@id", idEmployee);
         }
 
         public DataTable GetEmployeesToDelete()
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT number FROM EmployeesToDelete");
         }
 
         public void DeleteEmployeesToDelete(string number)
         {
-            throw new NotImplementedException();
+            DataBase.Execute("DELETE FROM EmployeesToDelete WHERE number = @number", "@number", Convert.ToInt32(number));
         }
 
         public DataTable GetEmployeesToReactivate()
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT number FROM EmployeesToReactivate");
         }
 
         public void DeleteEmployeesToReactivate(string number)
         {
-            throw new NotImplementedException();
+            DataBase.Execute("DELETE FROM EmployeesToReactivate WHERE number = @number", "@number", Convert.ToInt32(number));
         }
 
         public DataTable GetUsersToProcess()
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT * FROM UsersToProcess WHERE processed = @processed", "@processed", false);
         }
 
+        /// <summary>Closes the request with its status text, so GetUsersToProcess does not return it again.</summary>
         public void DeleteUsersToProcess(string idUsersToProcess, string status)
         {
-            throw new NotImplementedException();
+            DataBase.Execute("UPDATE UsersToProcess SET processed = @processed, status = @status WHERE idUsersToProcess = @id",
+                             "@processed", true, "@status", status, "@id", idUsersToProcess);
         }
 
         public Hashtable GetExistentAccessUsers()

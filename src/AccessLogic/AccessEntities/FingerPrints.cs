@@ -23,17 +23,33 @@ namespace AccessLogic.AccessEntities
 
         public DataTable GetEmployeeFingerPrint(string idEmployee)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT fingerIndex, template FROM FingerPrints WHERE idEmployees = @id ORDER BY fingerIndex", "@id", idEmployee);
         }
 
         public DataTable GetVisitorFingerPrint(string idVisitor)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT fingerIndex, template FROM FingerPrints WHERE idVisitors = @id ORDER BY fingerIndex", "@id", idVisitor);
         }
 
+        /// <summary>
+        /// The templates of the table (GetEmployeeFingerPrint / GetVisitorFingerPrint) that hold
+        /// data, in finger order: TemplateBytes as stored, TemplateStr its Base64 form. Every
+        /// terminal family takes the stored template, so the device type picks nothing here; the
+        /// templates carry no password of their own ("0").
+        /// </summary>
         public ArrayList GetFilteredFingerPrintsList(DataTable dtFingerPrints, DeviceConnection.DevicesType deviceType, string idPerson)
         {
-            throw new NotImplementedException();
+            ArrayList fingerPrints = new ArrayList();
+            if (!dtFingerPrints.Columns.Contains("template"))
+                return fingerPrints;
+            foreach (DataRow row in dtFingerPrints.Rows)
+            {
+                byte[] template = row["template"] as byte[];
+                if (template != null && template.Length > 0)
+                    fingerPrints.Add(new FingerPrints { Index = Convert.ToInt32(row["fingerIndex"]), Password = "0", TemplateBytes = template,
+                                                        TemplateStr = Convert.ToBase64String(template) });
+            }
+            return fingerPrints;
         }
 
         public static bool HasValidFingerPrints(DataTable dtFingers)

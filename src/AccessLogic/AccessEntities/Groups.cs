@@ -12,7 +12,7 @@ namespace AccessLogic.AccessEntities
 
         public DataTable GetAllGroupsFromOneVisitor(string idVisitor)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT idGroups FROM VisitorsGroups WHERE idVisitors = @id ORDER BY idGroups", "@id", idVisitor);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Data;
 using AccessLogic.AccessCore;
 using AccessLogic.AccessDevices;
@@ -25,9 +26,15 @@ namespace AccessLogic.AccessEntities
             return id == null ? "-1" : id.ToString();
         }
 
+        /// <summary>Loads IdVisitors and Name of the visitor with that number; false when there is none.</summary>
         public bool LoadVisitorData(int number)
         {
-            throw new NotImplementedException();
+            DataTable visitor = GetVisitorFromNumber(number, false);
+            if (visitor.Rows.Count == 0)
+                return false;
+            IdVisitors = visitor.Rows[0]["idVisitors"].ToString();
+            Name = visitor.Rows[0]["name"].ToString();
+            return true;
         }
 
         public DataTable GetVisitor(string idVisitors, bool onlyEnabled)
@@ -37,12 +44,14 @@ namespace AccessLogic.AccessEntities
 
         public DataTable GetVisitorFromNumber(int number, bool onlyEnabled)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT * FROM Visitors WHERE number = @number" + Employees.Enabled(onlyEnabled), "@number", number, "@enable", true);
         }
 
         public DataTable GetVisitorByRfidCardNumber(string card, bool onlyEnabled)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT * FROM Visitors WHERE idVisitorCardRequisition IN " +
+                                  "(SELECT idVisitorCardRequisition FROM VisitorCardRequisition WHERE cardNumber = @card)" +
+                                  Employees.Enabled(onlyEnabled), "@card", card, "@enable", true);
         }
 
         public DataTable GetVisitorsAssociationsUnder(string idVisitors)
@@ -50,9 +59,18 @@ namespace AccessLogic.AccessEntities
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// Fills Groups.ListVisitorsGroups with the groups of the loaded visitor (IdVisitors) that
+        /// have a schedule covering the date.
+        /// </summary>
         public void LoadVisGroupsSchedules(DateTime date)
         {
-            throw new NotImplementedException();
+            Groups.ListVisitorsGroups = new ArrayList();
+            DataTable groups = DataBase.Query("SELECT idGroups FROM VisitorsGroups g WHERE idVisitors = @id AND EXISTS (SELECT * FROM Schedules s " +
+                                              "WHERE s.idGroups = g.idGroups AND s.startDate <= @date AND s.endDate >= @day) ORDER BY idGroups",
+                                              "@id", IdVisitors, "@date", date, "@day", date.Date);
+            foreach (DataRow row in groups.Rows)
+                Groups.ListVisitorsGroups.Add(new Groups { IdGroups = row["idGroups"].ToString() });
         }
 
         public string AddOrUpdateVisitor(int number, string name, string address, string phone, string idDocuments, string document,

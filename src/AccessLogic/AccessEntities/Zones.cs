@@ -8,17 +8,17 @@ namespace AccessLogic.AccessEntities
     {
         public DataTable getAccessZonesByCode(string code)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT * FROM AccessZones WHERE code = @code ORDER BY idAccessZones", "@code", code);
         }
 
         public DataTable GetAllAccessZonesDevices(string idAccessZones)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT idDevices FROM AccessZonesDevices WHERE idAccessZones = @id ORDER BY idDevices", "@id", idAccessZones);
         }
 
         public DataTable GetAllAccessZonesEnabled()
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT * FROM AccessZones WHERE enable = @enable ORDER BY idAccessZones", "@enable", true);
         }
     }
 }
