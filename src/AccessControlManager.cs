@@ -372,6 +372,7 @@ namespace AccessTrackControlManager
         {
             try
             {
+                _deviceManager.importerInBioSchedule();
             }
             catch (Exception ex)
             {

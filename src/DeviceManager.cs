@@ -123,9 +123,24 @@ namespace AccessTrackControlManager
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// Sends one employee's time zone (the number the terminals know it by) to one device. False
+        /// when the device is not connected, the employee or the time zone is unknown, or the
+        /// terminal refuses it.
+        /// </summary>
         private bool SetUserScheduleInDevice(string idTimeZone, string idEmployee, string idDevice)
         {
-            throw new NotImplementedException();
+            DeviceConnection device = (DeviceConnection)_deviceList[idDevice];
+            DataTable dtEmployee = new Employees().GetEmployee(idEmployee, false);
+            AccessTimeZone timeZone = new AccessTimeZone();
+            timeZone.LoadAccessTimeZone(idTimeZone);
+            if (device == null || !device.Connected || dtEmployee.Rows.Count == 0 || timeZone.NumberTimeZones == 0)
+            {
+                _acTrack.AccessLogger.Debug(string.Format("SetUserScheduleInDevice: time zone {0} of employee {1} not sent to device {2}", idTimeZone, idEmployee, idDevice));
+                return false;
+            }
+            UpdateDeviceLastCommunication(idDevice);
+            return device.SetUserTZ(Convert.ToInt32(dtEmployee.Rows[0]["number"]), new ArrayList { timeZone.NumberTimeZones });
         }
 
         private void RegisterEmployeeMoviment(Employees objEmp, int enrollNumber, DateTime movimentDate, string idDevice, Doors accessDoor,
