@@ -39,9 +39,7 @@ namespace AccessTrackControlManager
                     aux.Clear();
                     string idTimeZonesDevice = drt.GetFirstDeviceRestrictTimezone(dc.IdDevice);
                     // A device with its own restricting time zone ("0" and "-1" mean none)
-                    // overrides the requested one. Because `at` is reloaded in place, later
-                    // devices without a restriction reuse the last loaded value rather than
-                    // idTimezone.
+                    // overrides the requested one; the others get idTimezone.
                     if (idTimeZonesDevice != "0" && idTimeZonesDevice != "-1")
                     {
                         at.LoadAccessTimeZone(idTimeZonesDevice);
@@ -49,6 +47,7 @@ namespace AccessTrackControlManager
                     }
                     else
                     {
+                        at.LoadAccessTimeZone(idTimezone);
                         aux.Add(at.NumberTimeZones);
                     }
 
@@ -474,9 +473,8 @@ VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{
                         }
                     }
                         
-                    // Once one user fails, the short-circuit stops later users from being sent,
-                    // though the loop keeps running.
-                    result = result && SetUserScheduleInDevice(tz, idEmpl, deviceID);
+                    // Every user is sent; one failure makes the result false.
+                    result = SetUserScheduleInDevice(tz, idEmpl, deviceID) && result;
                 }
             }
 

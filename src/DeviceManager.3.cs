@@ -233,10 +233,8 @@ namespace AccessTrackControlManager
 
                     if (visitor.Groups.ListVisitorsGroups.Count > 0)
                     {
-                        // Each pass overwrites dtSchVist, so the last group in the list wins even
-                        // if an earlier group had a schedule; an empty result from the last group
-                        // leaves no schedule at all.
-                        for (int a = 0; a < visitor.Groups.ListVisitorsGroups.Count; ++a)
+                        // The first group with a schedule on this device gives it.
+                        for (int a = 0; a < visitor.Groups.ListVisitorsGroups.Count && (dtSchVist == null || dtSchVist.Rows.Count == 0); ++a)
                         {
                             Groups group = (Groups)visitor.Groups.ListVisitorsGroups[a];
                             dtSchVist = schV.GetTimeZonesGroupsSchedulesDate(group.IdGroups, dev.IdDevice, DateTime.Now);
