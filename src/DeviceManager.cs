@@ -149,9 +149,22 @@ namespace AccessTrackControlManager
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// Stores how many people are inside the zone (every zone of the device when the zone id is "")
+        /// and warns when a zone is at its capacity.
+        /// </summary>
         public void CheckAccessZoneCapacity(string idDevice, string idAccessZones)
         {
-            throw new NotImplementedException();
+            Zones zones = new Zones();
+            foreach (DataRow zone in zones.GetAccessZones(idDevice, idAccessZones).Rows)
+            {
+                int occupation = zones.UpdateOccupation(zone["idAccessZones"].ToString());
+                int capacity = Convert.ToInt32(zone["capacity"]);
+                if (capacity > 0 && occupation >= capacity)
+                {
+                    _acTrack.AccessLogger.Warn(string.Format("Access zone {0} at capacity: {1} of {2}", zone["code"], occupation, capacity));
+                }
+            }
         }
 
         private void UpdateDeviceLastCommunication(string idDevice)

@@ -16,14 +16,15 @@ CREATE TABLE CommandsDevicesType (idCommandsDevicesType varchar(50) PRIMARY KEY,
 CREATE TABLE Employees (idEmployees varchar(50) PRIMARY KEY, number int, name varchar(100), deviceName varchar(100),
   password varchar(50), privilege int DEFAULT 0, enable bit DEFAULT '1', hasAccess bit DEFAULT '1', idGroups varchar(50), idTimeZones varchar(50));
 CREATE TABLE Visitors (idVisitors varchar(50) PRIMARY KEY, number int, name varchar(100), password varchar(50), enable bit DEFAULT '1',
-  idVisitorCardRequisition varchar(50));
+  idVisitorCardRequisition varchar(50), allowMasterAssociation bit DEFAULT '0');
 CREATE TABLE DevicesEmployees (idDevices varchar(50), idEmployees varchar(50));
 CREATE TABLE DevicesVisitors (idDevices varchar(50), idVisitors varchar(50));
 CREATE TABLE Cards (idCards varchar(50) PRIMARY KEY, idEmployees varchar(50), number varchar(50), active bit DEFAULT '1', customID int DEFAULT 0,
   numberIntegration varchar(50));
 CREATE TABLE EmployeesTags (idEmployeesTags varchar(50) PRIMARY KEY, idEmployees varchar(50), number varchar(50));
 CREATE TABLE EmployeesDependencies (idEmployeesDependencies varchar(50) PRIMARY KEY, idEmployees varchar(50), indexNumber int, number varchar(50));
-CREATE TABLE VisitorCardRequisition (idVisitorCardRequisition varchar(50) PRIMARY KEY, idVisitors varchar(50), cardNumber varchar(50));
+CREATE TABLE VisitorCardRequisition (idVisitorCardRequisition varchar(50) PRIMARY KEY, idVisitors varchar(50), cardNumber varchar(50),
+  expireDate datetime, returned bit DEFAULT '0');
 CREATE TABLE FingerPrints (idFingerPrints varchar(50) PRIMARY KEY, idEmployees varchar(50), idVisitors varchar(50), fingerIndex int,
   template varbinary(max));
 CREATE TABLE Faces (idFaces varchar(50) PRIMARY KEY, idEmployees varchar(50), faceIndex int, template varbinary(max));

@@ -165,7 +165,32 @@ namespace AccessLogic.AccessEntities
                                       bool allowAccessOnHolidays, bool accessDoneByDoor, int toleranceEntry, int toleranceOut,
                                       bool mustCheckAccessSchedules, bool isAntiPassback, int doorID, int eventType, string workCode)
         {
-            throw new NotImplementedException();
+            string reason = "";
+            if (IdEmployees == "")
+                reason = "Funcionário inexistente";
+            else if (!Enable || !HasAccess)
+                reason = "Funcionário sem acesso";
+            else if (!allowAccessOnHolidays && Schedules.IsHoliday(movimentDate))
+                reason = "Feriado";
+            else if (mustCheckAccessSchedules && !Schedules.CoversTime(GetTimeZones(number, idDevice, movimentDate), movimentDate, accessDoor, toleranceEntry, toleranceOut))
+                reason = "Fora do horário";
+            else if (isAntiPassback && Moviments.GetLastGrantedDirection(IdEmployees, null) == Moviments.GetDoorDirection(accessDoor))
+                reason = "Anti-passback";
+
+            EmpMoviments = new EmployeeMoviments(IdEmployees, movimentDate.Day, movimentDate.Month, movimentDate.Year, movimentDate,
+                                                 reason == "" ? Parameters.oidMovimentsTypeAccessGranted : Parameters.oidMovimentsTypeAccessDenied,
+                                                 verifyMethod.ToString(), workCode, false, reason, accessDoor, Moviments.GetDoorDirection(accessDoor),
+                                                 doorID, accessDoneByDoor, false, eventType, idDevice);
+            EmpMoviments.AddMoveDB();
+            return reason == "";
+        }
+
+        /// <summary>The employee's own schedules on the device at that date, else those of the employee's group.</summary>
+        private DataTable GetTimeZones(int number, string idDevice, DateTime date)
+        {
+            Schedules schedules = new Schedules();
+            DataTable own = schedules.GetTimeZonesEmployeesSchedulesFromEmployeeAndDeviceAndDate(IdEmployees, date, idDevice);
+            return own.Rows.Count > 0 ? own : schedules.GetTimeZonesGroupsSchedulesDate(GetEmployeeGroupFromNumber(number), idDevice, date);
         }
     }
 }

@@ -111,7 +111,64 @@ namespace AccessLogic.AccessEntities
                                      bool allowAccessOnHolidays, bool accessDoneByDoor, bool cardBalanceControl, int toleranceEntry,
                                      int toleranceOut, bool mustCheckAccessSchedules, string cardNumber, bool isAntiPassback, int doorID)
         {
-            throw new NotImplementedException();
+            string reason = "";
+            if (!LoadVisitorData(number))
+                reason = "Visitante inexistente";
+            else if (!Convert.ToBoolean(GetVisitor(IdVisitors, false).Rows[0]["enable"]))
+                reason = "Visitante sem acesso";
+            else if (!HasValidCardRequisition(movimentDate))
+                reason = "Cartão devolvido ou expirado";
+            else if (!allowAccessOnHolidays && Schedules.IsHoliday(movimentDate))
+                reason = "Feriado";
+            else if (mustCheckAccessSchedules && !Schedules.CoversTime(GetTimeZones(idDevice, movimentDate), movimentDate, accessDoor, toleranceEntry, toleranceOut))
+                reason = "Fora do horário";
+            else if (cardBalanceControl && !HasBalance())
+                reason = "Sem saldo";
+            else if (isAntiPassback && Moviments.GetLastGrantedDirection(null, IdVisitors) == Moviments.GetDoorDirection(accessDoor))
+                reason = "Anti-passback";
+
+            VisitorMovs = new VisitorMoviments
+            {
+                IdVisitor = IdVisitors,
+                Number = number,
+                MovimentDate = movimentDate,
+                MovimentType = reason == "" ? Parameters.oidMovimentsTypeAccessGranted : Parameters.oidMovimentsTypeAccessDenied,
+                MovimentsDirectionType = Moviments.GetDoorDirection(accessDoor),
+                InfoString = reason,
+                IdDevice = idDevice,
+                IdDoor = accessDoor.IdDoor
+            };
+            VisitorMovs.AddMoveDB();
+            return reason == "";
+        }
+
+        /// <summary>The visitor's card requisition is neither returned nor expired at the date.</summary>
+        private bool HasValidCardRequisition(DateTime date)
+        {
+            DataTable requisition = CardReq.GetVisitorCardRequisition(GetVisitor(IdVisitors, false).Rows[0]["idVisitorCardRequisition"].ToString());
+            return requisition.Rows.Count > 0 && !Convert.ToBoolean(requisition.Rows[0]["returned"]) && Convert.ToDateTime(requisition.Rows[0]["expireDate"]) >= date;
+        }
+
+        /// <summary>The visitor's own schedules on the device at that date, else those of the visitor's groups.</summary>
+        private DataTable GetTimeZones(string idDevice, DateTime date)
+        {
+            Schedules schedules = new Schedules();
+            DataTable timeZones = schedules.GetTimeZonesVisitorsSchedulesDate(IdVisitors, idDevice, date);
+            if (timeZones.Rows.Count == 0)
+            {
+                LoadVisGroupsSchedules(date);
+                foreach (Groups group in Groups.ListVisitorsGroups)
+                    timeZones.Merge(schedules.GetTimeZonesGroupsSchedulesDate(group.IdGroups, idDevice, date));
+            }
+            return timeZones;
+        }
+
+        /// <summary>The visitor's current account has credit left.</summary>
+        private bool HasBalance()
+        {
+            Acounts account = new Acounts();
+            account.GetVisitorCurrentAcount(IdVisitors);
+            return account.Credit - account.Debit > 0;
         }
     }
 }
