@@ -211,6 +211,53 @@ namespace Tests
             Assert.Equal(1, Convert.ToInt32(DataBase.Scalar("SELECT occupation FROM AccessZones")));
         }
 
+        private static void AddVisitor(int number, string name, DateTime expireDate)
+        {
+            Sql("INSERT INTO Visitors (idVisitors, number, name, idVisitorCardRequisition) VALUES (@id, @number, @name, @id)",
+                "@id", "v" + number, "@number", number, "@name", name);
+            Sql("INSERT INTO VisitorCardRequisition (idVisitorCardRequisition, idVisitors, cardNumber, expireDate) VALUES (@id, @id, @card, @expire)",
+                "@id", "v" + number, "@card", (9000 + number).ToString(), "@expire", expireDate);
+            Sql("INSERT INTO Schedules (idSchedules, idVisitors, idDevices, idTimeZones, startDate, endDate) VALUES (@id, @id, '1', 'day', @from, @to)",
+                "@id", "v" + number, "@from", DateTime.Today.AddDays(-1), "@to", DateTime.Today.AddDays(1));
+        }
+
+        [Fact]
+        public void VisitorsPassWithAValidCardRequisition()
+        {
+            AddVisitor(50, "Rita", DateTime.Today.AddDays(1));
+            AddVisitor(51, "Zé", DateTime.Today.AddDays(-1));
+            Start();
+            string[] granted = Read("verify 50 4 0 1");
+            Assert.Equal(new[] { "50", "Rita", "Acesso permitido" }, granted.Skip(2).Take(3));
+            Assert.Equal("relay 1 open", _terminal.Connection.ReadLine());
+
+            Sql("UPDATE VisitorCardRequisition SET returned = @on WHERE idVisitors = 'v50'", "@on", true);
+            Assert.Equal("Cartão devolvido ou expirado", Read("verify 50 4 0 1")[8]);
+            Assert.Equal("Cartão devolvido ou expirado", Read("verify 51 4 0 1")[8]);
+        }
+
+        [Fact]
+        public void MasterVisitorIsShownAsTheVisitorUnderIt()
+        {
+            AddVisitor(50, "Rita", DateTime.Today.AddDays(1));
+            AddVisitor(52, "Filho", DateTime.Today.AddDays(1));
+            Sql("UPDATE Visitors SET allowMasterAssociation = @on WHERE number = 50", "@on", true);
+            Sql("INSERT INTO VisitorsAssociations VALUES ('v50', 'v52')");
+            Start();
+            Assert.Equal(new[] { "52", "Filho", "Acesso permitido" }, Read("verify 50 4 0 1").Skip(2).Take(3));
+        }
+
+        [Fact]
+        public void DuplicatedVisitorMovementsAreFound()
+        {
+            DateTime date = DateTime.Today.AddHours(10);
+            new VisitorMoviments { IdVisitor = "v50", Number = 50, MovimentDate = date }.AddMoveDB();
+
+            Assert.True(new VisitorMoviments().IsDuplicatedMovementLog(50, date));
+            Assert.False(new VisitorMoviments().IsDuplicatedMovementLog(50, date.AddSeconds(1)));
+            Assert.False(new VisitorMoviments().IsDuplicatedMovementLog(51, date));
+        }
+
         [Theory]
         [InlineData(1, "08:50", true)]
         [InlineData(1, "08:49", false)]
