@@ -35,6 +35,8 @@ namespace AccessTrackControlManager
         private DateTime _lastBioMaxLastVisitorProcess = DateTime.MinValue;
         private TCP_MessagesManager _TCP_Manager;
         private Hashtable _pairsSensors;
+        private Hashtable _panelConnections = new Hashtable();
+        private static SupremaServer.SupremaServerConnection _supremaServer;
 
         /// <summary>
         /// Reloads the devices from the database, with their doors, and connects every enabled one.
@@ -54,12 +56,42 @@ namespace AccessTrackControlManager
                 _currentMovimentDevice[idDevice] = Doors.DoorMovType.Entry;
                 _deviceDigitalInputs[idDevice] = new Hashtable();
 
+                if (row["type"].ToString() == DeviceConnection.oidDevicesTypeKimaldi)
+                {
+                    _devicesKeyManagers[idDevice] = new KeyboardManager { DefaultLCDMessage = row["lcdMessage"].ToString() };
+                }
+
+                // One Suprema server for the whole program: the terminals in server mode connect to it.
+                if (device.SupremaMode == 1)
+                {
+                    if (_supremaServer == null)
+                    {
+                        _supremaServer = new SupremaServer.SupremaServerConnection(Convert.ToInt32(ConfigurationManager.AppSettings["supremaServerPort"]));
+                    }
+                    device._supremaServer = _supremaServer;
+                }
+
                 if (device.Enable)
                 {
                     device.ConnectEthernet();
                     _acTrack.AccessLogger.Info(string.Format("Device {0} ({1}:{2}) {3}", device.Name, device.Ip, device.Port,
                                                              device.Connected ? "connected" : "not connected"));
                 }
+            }
+
+            foreach (ParkingLotsPanels panel in new ParkingLotsPanels().DB_GetDistinctPanelDevices())
+            {
+                DeviceConnection panelDevice = (DeviceConnection)_deviceList[panel.IdDevices];
+                if (panelDevice == null || _panelConnections.ContainsKey(panel.IdDevices))
+                {
+                    continue;
+                }
+                PanelDeviceConnection.PanelConnection panelConnection = new PanelDeviceConnection.PanelConnection(panelDevice.Ip, panelDevice.Port);
+                panelConnection.OnConnect += panel_OnConnect;
+                panelConnection.OnDisconnect += panel_OnDisconnect;
+                panelConnection.OnError += panel_OnError;
+                _panelConnections[panel.IdDevices] = panelConnection;
+                panelConnection.Connect();
             }
 
             BuildPairsSensors();
@@ -84,28 +116,108 @@ namespace AccessTrackControlManager
 
         public void SetDeviceTime(string idDevice)
         {
-            throw new NotImplementedException();
+            DeviceConnection dc = (DeviceConnection)_deviceList[idDevice];
+            if (dc.Connected)
+            {
+                UpdateDeviceLastCommunication(idDevice);
+                _acTrack.AccessLogger.Debug(string.Format("SetDeviceTime {0}: {1}", dc.Name, dc.SetDeviceTime(DateTime.Now)));
+            }
         }
 
+        /// <summary>
+        /// Connects an enabled terminal; force drops a connection that is open and makes it again.
+        /// Returns "" when the terminal is connected, else the reason.
+        /// </summary>
         public string ConnectDevice(string idDevice, bool force)
         {
-            throw new NotImplementedException();
+            if (!_deviceList.ContainsKey(idDevice))
+            {
+                return "O terminal não foi encontrado na listagem";
+            }
+            DeviceConnection dc = (DeviceConnection)_deviceList[idDevice];
+            if (!dc.Enable)
+            {
+                return "O terminal não se encontra ativo";
+            }
+            if (force && dc.Connected)
+            {
+                dc.Disconnect();
+            }
+            dc.ConnectEthernet();
+            if (!dc.Connected)
+            {
+                return "Não foi possível conectar ao terminal";
+            }
+            UpdateDeviceLastCommunication(idDevice);
+            return "";
         }
 
         public bool DelLog(string idDevice, out string message)
         {
-            throw new NotImplementedException();
+            message = "";
+            if (!_deviceList.ContainsKey(idDevice))
+            {
+                message = "O terminal não foi encontrado na listagem";
+                return false;
+            }
+            DeviceConnection dc = (DeviceConnection)_deviceList[idDevice];
+            if (!dc.Connected)
+            {
+                message = "O terminal não se encontra conectado";
+                return false;
+            }
+            UpdateDeviceLastCommunication(idDevice);
+            dc.ClearLog(false, DateTime.Now, DateTime.Now);
+            return true;
         }
 
+        /// <summary>
+        /// Writes a multi-card entry (number, privilege as the door, user number as the group, card)
+        /// to an InBio terminal.
+        /// </summary>
         public bool AddInbioMultiCard(string idDevice, string number, string userNumber, string funKey, string lockSetting,
                                       string privilege, string verifyType, string cardID, out string message)
         {
-            throw new NotImplementedException();
+            message = "";
+            if (!_deviceList.ContainsKey(idDevice))
+            {
+                message = "O terminal não foi encontrado na listagem";
+                return false;
+            }
+            DeviceConnection dc = (DeviceConnection)_deviceList[idDevice];
+            if (dc.DeviceType != DeviceConnection.DevicesType.INBIO8 && dc.DeviceType != DeviceConnection.DevicesType.INBIO4)
+            {
+                message = "O terminal não é do tipo inbio/c3";
+                return false;
+            }
+            if (!dc.Connected)
+            {
+                message = "O terminal não se encontra conectado";
+                return false;
+            }
+            UpdateDeviceLastCommunication(idDevice);
+            dc.setInbioMultiCard(number, privilege, userNumber, cardID, funKey, lockSetting, verifyType);
+            return true;
         }
 
+        /// <summary>
+        /// Reconnects the enabled terminals that dropped and records whether each terminal is connected.
+        /// </summary>
         public void CheckDevices()
         {
-            throw new NotImplementedException();
+            foreach (DeviceConnection device in _deviceList.Values)
+            {
+                if (device.Enable && !device.Connected)
+                {
+                    device.ConnectEthernet();
+                    _acTrack.AccessLogger.Info(string.Format("CheckDevices: {0} reconnected: {1}", device.Name, device.Connected));
+                }
+                if (device.Connected)
+                {
+                    UpdateDeviceLastCommunication(device.IdDevice);
+                }
+                _acTrack.Devs.UpdateConnected(device.IdDevice, device.Connected);
+            }
         }
 
         public void CheckAccessZoneCapacity(string idDevice, string idAccessZones)
@@ -118,9 +230,16 @@ namespace AccessTrackControlManager
             new Devices().UpdateLastCommunication(idDevice);
         }
 
+        /// <summary>"-1" shows the lot's free places; any other text is shown as it is.</summary>
         private void UpdatePanelsText(string idDevices, string text, ParkingLots parkingLot)
         {
-            throw new NotImplementedException();
+            PanelDeviceConnection.PanelConnection panel = (PanelDeviceConnection.PanelConnection)_panelConnections[idDevices];
+            if (panel == null)
+            {
+                _acTrack.AccessLogger.Warn("UpdatePanelsText: no panel connection for device " + idDevices);
+                return;
+            }
+            panel.ShowText(text == "-1" ? (parkingLot.MaxCapacity - parkingLot.ActualOcupation).ToString() : text);
         }
 
         private bool SetUserScheduleInDevice(string idTimeZone, string idEmployee, string idDevice)

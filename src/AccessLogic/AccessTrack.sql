@@ -9,9 +9,15 @@ CREATE TABLE Devices (idDevices varchar(50) PRIMARY KEY, name varchar(100), ip v
   isIntegrated bit DEFAULT '0', needCardConversion bit DEFAULT '0', needSentTwoCards bit DEFAULT '0', numberToAddTwoCards int DEFAULT 0,
   isTimeDevice bit DEFAULT '0', deleteMovimentsAfterImport bit DEFAULT '0', processMoviments bit DEFAULT '1', manualClosing bit DEFAULT '0',
   parkingLotControler bit DEFAULT '0', getFingerPrints bit DEFAULT '0', getFaces bit DEFAULT '0', getPalms bit DEFAULT '0',
-  isTimeZoneDevice bit DEFAULT '0', lcdMessage varchar(100), lastCommunication datetime);
+  isTimeZoneDevice bit DEFAULT '0', lcdMessage varchar(100), lastCommunication datetime, connected bit DEFAULT '0');
 CREATE TABLE Doors (idDoors int PRIMARY KEY, idDevices varchar(50), doorNumber int, doorName varchar(100), doorMovimentType varchar(50),
   relayNumber int, relayDenyNumber int);
+CREATE TABLE CommandsDevices (idCommandsDevices varchar(50) PRIMARY KEY, idDevices varchar(50), idCommandsDevicesType varchar(50),
+  command varchar(4000), ack bit DEFAULT '0', createdAt datetime, closedAt datetime, success int, error varchar(500), msg varchar(4000));
+CREATE TABLE MovimentsFromDevice (idDevices varchar(50), dwEnrollNumber int, dwVerifyMode int, dwInOUTMode int, dwWorkCode varchar(50),
+  dwDate datetime, doorID int, tnaEvent int, eventType int, imported bit, createdAt datetime);
+CREATE TABLE ParkingLots (idParkingLots varchar(50) PRIMARY KEY, maxCapacity int, actualOcupation int);
+CREATE TABLE ParkingLotsPanels (idParkingLots varchar(50), idDevices varchar(50));
 CREATE TABLE CommandsDevicesType (idCommandsDevicesType varchar(50) PRIMARY KEY, name varchar(100));
 CREATE TABLE Employees (idEmployees varchar(50) PRIMARY KEY, number int, name varchar(100));
 CREATE TABLE Visitors (idVisitors varchar(50) PRIMARY KEY, number int, name varchar(100));

@@ -97,6 +97,11 @@ namespace AccessLogic.AccessDevices
             DataBase.Execute("UPDATE Devices SET lastCommunication = @now WHERE idDevices = @idDevice", "@now", DateTime.Now, "@idDevice", idDevice);
         }
 
+        public void UpdateConnected(string idDevice, bool connected)
+        {
+            DataBase.Execute("UPDATE Devices SET connected = @connected WHERE idDevices = @idDevice", "@connected", connected, "@idDevice", idDevice);
+        }
+
         public DataTable GetInbioDoorName(string idDevice, int doorID)
         {
             return DataBase.Query("SELECT doorName FROM Doors WHERE idDevices = @idDevice AND doorNumber = @door", "@idDevice", idDevice, "@door", doorID);

@@ -31,14 +31,21 @@ namespace AccessLogic.AccessEntities
             throw new NotImplementedException();
         }
 
+        /// <summary>The movements imported from the device, oldest first; all false keeps only those not yet imported.</summary>
         public DataTable GetMovimentsFromDevice(string idDevice, bool all)
         {
-            throw new NotImplementedException();
+            if (all)
+            {
+                return DataBase.Query("SELECT * FROM MovimentsFromDevice WHERE idDevices = @idDevice ORDER BY dwDate", "@idDevice", idDevice);
+            }
+            return DataBase.Query("SELECT * FROM MovimentsFromDevice WHERE idDevices = @idDevice AND imported = @imported ORDER BY dwDate",
+                                  "@idDevice", idDevice, "@imported", false);
         }
 
+        /// <summary>Runs a batch of statements; the number of rows they changed.</summary>
         public int ExecuteQueries(string sql)
         {
-            throw new NotImplementedException();
+            return DataBase.Execute(sql);
         }
     }
 }

@@ -11,7 +11,12 @@ namespace AccessLogic.AccessEntities
 
         public void LoadParkingLotsData(string idParkingLots)
         {
-            throw new NotImplementedException();
+            DataTable lots = DataBase.Query("SELECT maxCapacity, actualOcupation FROM ParkingLots WHERE idParkingLots = @id", "@id", idParkingLots);
+            if (lots.Rows.Count > 0)
+            {
+                MaxCapacity = Convert.ToInt32(lots.Rows[0]["maxCapacity"]);
+                ActualOcupation = Convert.ToInt32(lots.Rows[0]["actualOcupation"]);
+            }
         }
 
         public void LoadParkingLotsDataByDevice(string idDevice)
