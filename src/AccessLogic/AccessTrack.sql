@@ -12,6 +12,8 @@ CREATE TABLE Devices (idDevices varchar(50) PRIMARY KEY, name varchar(100), ip v
   isTimeZoneDevice bit DEFAULT '0', lcdMessage varchar(100), lastCommunication datetime);
 CREATE TABLE Doors (idDoors int PRIMARY KEY, idDevices varchar(50), doorNumber int, doorName varchar(100), doorMovimentType varchar(50),
   relayNumber int, relayDenyNumber int);
+CREATE TABLE CommandsDevices (idCommandsDevices varchar(50) PRIMARY KEY, idDevices varchar(50), idCommandsDevicesType varchar(50),
+  command varchar(4000), ack bit DEFAULT '0', createdAt datetime, closedAt datetime, success int, error varchar(500), msg varchar(4000));
 CREATE TABLE CommandsDevicesType (idCommandsDevicesType varchar(50) PRIMARY KEY, name varchar(100));
 CREATE TABLE Employees (idEmployees varchar(50) PRIMARY KEY, number int, name varchar(100), deviceName varchar(100),
   password varchar(50), privilege int DEFAULT 0, enable bit DEFAULT '1', hasAccess bit DEFAULT '1', idGroups varchar(50), idTimeZones varchar(50));
