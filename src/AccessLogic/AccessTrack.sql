@@ -25,9 +25,12 @@ CREATE TABLE Cards (idCards varchar(50) PRIMARY KEY, idEmployees varchar(50), nu
   numberIntegration varchar(50));
 CREATE TABLE EmployeesTags (idEmployeesTags varchar(50) PRIMARY KEY, idEmployees varchar(50), number varchar(50));
 CREATE TABLE EmployeesDependencies (idEmployeesDependencies varchar(50) PRIMARY KEY, idEmployees varchar(50), indexNumber int, number varchar(50));
-CREATE TABLE VisitorCardRequisition (idVisitorCardRequisition varchar(50) PRIMARY KEY, idVisitors varchar(50), cardNumber varchar(50));
+CREATE TABLE VisitorCardRequisition (idVisitorCardRequisition varchar(50) PRIMARY KEY, idVisitors varchar(50), cardNumber varchar(50),
+  expireDate datetime, returned bit DEFAULT '0', credit float, debit float);
+CREATE TABLE Acounts (idAcounts varchar(50) PRIMARY KEY, idVisitors varchar(50), credit float, debit float, description varchar(200),
+  createdAt datetime, closed bit DEFAULT '0');
 CREATE TABLE FingerPrints (idFingerPrints varchar(50) PRIMARY KEY, idEmployees varchar(50), idVisitors varchar(50), fingerIndex int,
-  template varbinary(max));
+  template varbinary(max), idFingerPrintType varchar(50));
 CREATE TABLE Faces (idFaces varchar(50) PRIMARY KEY, idEmployees varchar(50), faceIndex int, template varbinary(max));
 CREATE TABLE VisitorsGroups (idVisitors varchar(50), idGroups varchar(50));
 CREATE TABLE TimeZones (idTimeZones varchar(50) PRIMARY KEY, numberTimeZones int, startTime varchar(5), endTime varchar(5));

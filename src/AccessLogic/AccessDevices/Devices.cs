@@ -154,14 +154,56 @@ namespace AccessLogic.AccessDevices
 
         #endregion
 
+        /// <summary>The device type of a terminal model; models with no clear counterpart are Unknown.</summary>
         public static DeviceType GetDeviceType(DeviceConnection.DevicesType deviceType)
         {
-            throw new NotImplementedException();
+            switch (deviceType)
+            {
+                case DeviceConnection.DevicesType.BIO_ENTRY_P:
+                    return DeviceType.BioEntry;
+                case DeviceConnection.DevicesType.BIO_ENTRY_W:
+                    return DeviceType.BioEntryW;
+                case DeviceConnection.DevicesType.BIO_LITE2:
+                    return DeviceType.BioLite;
+                case DeviceConnection.DevicesType.ZK_C3:
+                    return DeviceType.ZKFingerC3v10;
+                case DeviceConnection.DevicesType.ZK_INBIO:
+                case DeviceConnection.DevicesType.INBIO4:
+                case DeviceConnection.DevicesType.INBIO8:
+                case DeviceConnection.DevicesType.Inbio5Slim:
+                case DeviceConnection.DevicesType.Inbio5Standard:
+                    return DeviceType.ZKInbio460;
+                default:
+                    return DeviceType.Unknown;
+            }
         }
 
+        /// <summary>The template make a device type reads: Anviz, Suprema, else ZK.</summary>
         public static FingerPrints.FPrintType GetFingerPrintType(DeviceType devType)
         {
-            throw new NotImplementedException();
+            switch (devType)
+            {
+                case DeviceType.Anviz:
+                case DeviceType.AnviziT50:
+                case DeviceType.AnvizT58:
+                case DeviceType.AnvizUSB:
+                    return FingerPrints.FPrintType.Anviz;
+                case DeviceType.BioEntry:
+                case DeviceType.BioEntryW:
+                case DeviceType.BioLite:
+                case DeviceType.BioStation:
+                case DeviceType.Biostation2:
+                case DeviceType.DStation:
+                case DeviceType.FaceStation:
+                case DeviceType.XPass:
+                case DeviceType.XPassSlim:
+                case DeviceType.XStation:
+                case DeviceType.SupremaSFR410:
+                case DeviceType.SupremaUSB:
+                    return FingerPrints.FPrintType.Suprema;
+                default:
+                    return FingerPrints.FPrintType.ZK;
+            }
         }
     }
 }

@@ -117,9 +117,13 @@ namespace AccessLogic.AccessEntities
                              "@processed", true, "@status", status, "@id", idUsersToProcess);
         }
 
+        /// <summary>The number of every employee and every visitor (int) → its id.</summary>
         public Hashtable GetExistentAccessUsers()
         {
-            throw new NotImplementedException();
+            Hashtable users = new Hashtable();
+            foreach (DataRow row in DataBase.Query("SELECT number, idEmployees AS id FROM Employees UNION ALL SELECT number, idVisitors FROM Visitors").Rows)
+                users[Convert.ToInt32(row["number"])] = row["id"].ToString();
+            return users;
         }
 
         public string AddOrUpdateEmployee(int number, string name, int sex, DateTime birthDate, string idDepartment, string idCategory,
@@ -131,17 +135,29 @@ namespace AccessLogic.AccessEntities
                                           bool isUser, string idManager, string deviceName, bool hasAccess, DateTime createdAt,
                                           bool isTemporary, bool isDeleted)
         {
-            throw new NotImplementedException();
+            // Only the arguments that have a column are kept; the employee with that number is
+            // updated, else a new one is added. "-1" when no row was written.
+            string id = GetIdEmployee(number);
+            bool isNew = id == "-1";
+            if (isNew)
+                id = Guid.NewGuid().ToString();
+            string sql = isNew ? "INSERT INTO Employees (idEmployees, number, name, deviceName, password, enable, idGroups, hasAccess) " +
+                                 "VALUES (@id, @number, @name, @deviceName, @password, @enable, @idGroups, @hasAccess)"
+                               : "UPDATE Employees SET name = @name, deviceName = @deviceName, password = @password, enable = @enable, " +
+                                 "idGroups = @idGroups, hasAccess = @hasAccess WHERE idEmployees = @id AND number = @number";
+            int written = DataBase.Execute(sql, "@id", id, "@number", number, "@name", name, "@deviceName", deviceName, "@password", password,
+                                           "@enable", enable, "@idGroups", idGroups, "@hasAccess", hasAccess);
+            return written == 1 ? id : "-1";
         }
 
         public void DelAllEmployeeRfidCards(string idEmployee)
         {
-            throw new NotImplementedException();
+            DataBase.Execute("DELETE FROM Cards WHERE idEmployees = @id", "@id", idEmployee);
         }
 
         public void UpdateEmployeePassword(string idEmployee, string password)
         {
-            throw new NotImplementedException();
+            DataBase.Execute("UPDATE Employees SET password = @password WHERE idEmployees = @id", "@password", password, "@id", idEmployee);
         }
 
         public void LoadEmployeeData(int number)

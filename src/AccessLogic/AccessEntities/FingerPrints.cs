@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Data;
+using System.Linq;
 using AccessLogic.AccessCore;
 using AccessLogic.AccessDevices;
 using DeviceConnections;
@@ -20,6 +21,10 @@ namespace AccessLogic.AccessEntities
         public string Password { get; set; }
         public string TemplateStr { get; set; }
         public byte[] TemplateBytes { get; set; }
+        /// <summary>The employee or visitor the template belongs to.</summary>
+        public string IdPerson { get; set; }
+        /// <summary>The template make (Parameters.oidFingerPrintType…).</summary>
+        public string IdFingerPrintType { get; set; }
 
         public DataTable GetEmployeeFingerPrint(string idEmployee)
         {
@@ -52,34 +57,56 @@ namespace AccessLogic.AccessEntities
             return fingerPrints;
         }
 
+        /// <summary>True when a row of the terminal's fingers table holds a template.</summary>
         public static bool HasValidFingerPrints(DataTable dtFingers)
         {
-            throw new NotImplementedException();
+            return dtFingers != null && dtFingers.Columns.Contains("template") && dtFingers.Rows.Cast<DataRow>().Any(r => r["template"].ToString() != "");
         }
 
+        /// <summary>
+        /// One FingerPrints per template of the terminal's fingers table (text as Base64, or bytes),
+        /// of the person and of the make the device type reads.
+        /// </summary>
         public ArrayList BuildFingerPrintsList(string idPerson, DataTable dtFingers, Devices.DeviceType devType)
         {
-            throw new NotImplementedException();
+            ArrayList fingerPrints = new ArrayList();
+            FPrintType make = Devices.GetFingerPrintType(devType);
+            string idFingerPrintType = make == FPrintType.Anviz ? Parameters.oidFingerPrintTypeAnviz
+                                     : make == FPrintType.Suprema ? Parameters.oidFingerPrintTypeSuprema : Parameters.oidFingerPrintTypeZK;
+            foreach (DataRow row in dtFingers.Rows)
+            {
+                byte[] template = row["template"] as byte[] ?? Convert.FromBase64String(row["template"].ToString());
+                if (template.Length > 0)
+                    fingerPrints.Add(new FingerPrints { IdPerson = idPerson, IdFingerPrintType = idFingerPrintType, Index = Convert.ToInt32(row["fingerIndex"]),
+                                                        Password = "0", TemplateBytes = template, TemplateStr = Convert.ToBase64String(template) });
+            }
+            return fingerPrints;
         }
 
         public void DelAllEmployeeFingerPrint(string idEmployee, string idFingerPrintType)
         {
-            throw new NotImplementedException();
+            DataBase.Execute("DELETE FROM FingerPrints WHERE idEmployees = @id AND idFingerPrintType = @type", "@id", idEmployee, "@type", idFingerPrintType);
         }
 
         public void DelVisitorFingerPrint(string idVisitor, string idFingerPrintType)
         {
-            throw new NotImplementedException();
+            DataBase.Execute("DELETE FROM FingerPrints WHERE idVisitors = @id AND idFingerPrintType = @type", "@id", idVisitor, "@type", idFingerPrintType);
         }
 
         public void AddFingerPrintToDB()
         {
-            throw new NotImplementedException();
+            Add("idEmployees");
         }
 
         public void AddVisitorFingerPrintToDB()
         {
-            throw new NotImplementedException();
+            Add("idVisitors");
+        }
+
+        private void Add(string personColumn)
+        {
+            DataBase.Execute("INSERT INTO FingerPrints (idFingerPrints, " + personColumn + ", fingerIndex, template, idFingerPrintType) VALUES (@id, @person, @index, @template, @type)",
+                             "@id", Guid.NewGuid().ToString(), "@person", IdPerson, "@index", Index, "@template", TemplateBytes, "@type", IdFingerPrintType);
         }
     }
 }

@@ -82,17 +82,31 @@ namespace AccessLogic.AccessEntities
                                          string extra18, DateTime visitDate, DateTime entryDate, DateTime exitDate, string photo,
                                          bool allowMasterAssociation, bool isDeleted)
         {
-            throw new NotImplementedException();
+            // Only number, name and enable have a column. The visitor with that number is updated,
+            // else a new one is added; its id is left in IdVisitors. "-1" when no row was written.
+            string id = GetIdVisitor(number);
+            bool isNew = id == "-1";
+            if (isNew)
+                id = Guid.NewGuid().ToString();
+            string sql = isNew ? "INSERT INTO Visitors (idVisitors, number, name, enable) VALUES (@id, @number, @name, @enable)"
+                               : "UPDATE Visitors SET name = @name, enable = @enable WHERE idVisitors = @id AND number = @number";
+            if (DataBase.Execute(sql, "@id", id, "@number", number, "@name", name, "@enable", enable) != 1)
+                return "-1";
+            IdVisitors = id;
+            return id;
         }
 
         public void UpdateVisitor(string idVisitor, string password)
         {
-            throw new NotImplementedException();
+            DataBase.Execute("UPDATE Visitors SET password = @password WHERE idVisitors = @id", "@password", password, "@id", idVisitor);
         }
 
+        /// <summary>The card of the visitor's current requisition, "" when it has none.</summary>
         public string VisitorAlreadyHasCard(string idVisitor)
         {
-            throw new NotImplementedException();
+            object card = DataBase.Scalar("SELECT r.cardNumber FROM Visitors v JOIN VisitorCardRequisition r ON r.idVisitorCardRequisition = v.idVisitorCardRequisition " +
+                                          "WHERE v.idVisitors = @id", "@id", idVisitor);
+            return card == null ? "" : card.ToString();
         }
 
         public void DeleteVisitorsPrintTickets()
