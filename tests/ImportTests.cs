@@ -83,9 +83,11 @@ namespace Tests
                 Finger("zk", "e20", ZK);
                 Finger("suprema", "e20", Suprema);
                 Visitor(30, "3000");
+                Sql("UPDATE Parameters SET visitorsFirstNumber = 900");
 
                 using (ManagerHost host = new ManagerHost())
                 {
+                    PutUser(host, 901, "9", "9000", "Visita");
                     PutUser(host, 10, "1010", "1000", "Nova");
                     Device(host).SetEnrollData(10, 0, 0, Template, 0);
                     Device(host).SetEnrollData(10, 1, 0, Template, 0);
@@ -104,7 +106,9 @@ namespace Tests
                 Assert.Equal("Base/2020/2001", Rows("SELECT name, password, c.number FROM Employees e JOIN Cards c ON c.idEmployees = e.idEmployees WHERE e.number = 20"));
                 Assert.Equal("suprema,new", Rows("SELECT CASE WHEN idFingerPrints IN ('zk', 'suprema') THEN idFingerPrints ELSE 'new' END FROM FingerPrints WHERE idEmployees = 'e20' ORDER BY idFingerPrintType"));
                 Assert.Equal("Base/3131", Rows("SELECT name, password FROM Visitors WHERE idVisitors = 'v30'"));
-                Assert.Equal("2/1/3", Rows("SELECT (SELECT COUNT(*) FROM DevicesEmployees WHERE idDevices = '1'), (SELECT COUNT(*) FROM DevicesVisitors WHERE idVisitors = 'v30'), " +
+                Assert.Equal("Visita/9000/1", Rows("SELECT name, cardNumber, (SELECT COUNT(*) FROM DevicesVisitors d WHERE d.idVisitors = v.idVisitors) " +
+                                                    "FROM Visitors v JOIN VisitorCardRequisition r ON r.idVisitors = v.idVisitors WHERE v.number = 901"));
+                Assert.Equal("2/1/4", Rows("SELECT (SELECT COUNT(*) FROM DevicesEmployees WHERE idDevices = '1'), (SELECT COUNT(*) FROM DevicesVisitors WHERE idVisitors = 'v30'), " +
                                            "(SELECT COUNT(*) FROM SystemAudit WHERE description LIKE 'Importado % do terminal Terminal 1')"));
             }
         }

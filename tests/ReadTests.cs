@@ -190,8 +190,9 @@ namespace Tests
             Sql("INSERT INTO ParkingLots VALUES ('p', 50, 51)");
             Sql("INSERT INTO ParkingLotsDevices VALUES ('p', '1')");
             Start();
-            Assert.Equal("Acesso negado", Read("verify 7 1 0 1")[4]);
+            Read("verify 7 1 0 1");
             Assert.Equal("relay 2 open", _terminal.Connection.ReadLine());
+            Assert.Empty(Moviments().Rows);
         }
 
         [Fact]
@@ -234,6 +235,19 @@ namespace Tests
             Sql("UPDATE VisitorCardRequisition SET returned = @on WHERE idVisitors = 'v50'", "@on", true);
             Assert.Equal("Cartão devolvido ou expirado", Read("verify 50 4 0 1")[8]);
             Assert.Equal("Cartão devolvido ou expirado", Read("verify 51 4 0 1")[8]);
+        }
+
+        [Fact]
+        public void VisitorsNeedCreditUnderCardBalanceControl()
+        {
+            AddVisitor(50, "Rita", DateTime.Today.AddDays(1));
+            Sql("UPDATE Parameters SET cardBalanceControl = @on", "@on", true);
+            Sql("INSERT INTO Acounts (idAcounts, idVisitors, credit, debit) VALUES ('a', 'v50', 5, 5)");
+            Start();
+            Assert.Equal("Sem saldo", Read("verify 50 4 0 1")[8]);
+
+            Sql("UPDATE Acounts SET credit = 6");
+            Assert.Equal("Acesso permitido", Read("verify 50 4 0 1")[4]);
         }
 
         [Fact]

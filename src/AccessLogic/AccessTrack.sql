@@ -1,5 +1,6 @@
 CREATE TABLE Parameters (allowAccessOnHolidays bit, antiPassbackTime varchar(5), cardBalanceControl bit, inemConverter bit,
-  isAntiPassback bit, isAntiPassbackReset bit, lanvotixConverter bit, parkingLotManager bit, toleranceEntry int, toleranceOut int);
+  isAntiPassback bit, isAntiPassbackReset bit, lanvotixConverter bit, parkingLotManager bit, toleranceEntry int, toleranceOut int,
+  visitorsFirstNumber int);
 CREATE TABLE Users (idUsers varchar(50) PRIMARY KEY, name varchar(100));
 CREATE TABLE SystemAudit (idSystemAudit varchar(50) PRIMARY KEY, idSystemAuditType varchar(50), description varchar(500),
   idUsers varchar(50), extra varchar(500), createdAt datetime);
@@ -56,7 +57,7 @@ CREATE TABLE VisitorsPrintTickets (ticketNumber varchar(50), printDate datetime)
 CREATE TABLE ParkingLotsDevices (idParkingLots varchar(50), idDevices varchar(50));
 CREATE TABLE Holidays (holidayDate datetime);
 
-INSERT INTO Parameters VALUES ('0', '00:00', '0', '0', '0', '0', '0', '0', 0, 0);
+INSERT INTO Parameters VALUES ('0', '00:00', '0', '0', '0', '0', '0', '0', 0, 0, 0);
 INSERT INTO Users VALUES ('00000000-0000-0000-0000-000000000001', 'AccessTrackControlManager');
 INSERT INTO DevicesType VALUES
 ('e21409ee-7079-4eea-975b-3e8f7cbb84fb', 'Generic'),

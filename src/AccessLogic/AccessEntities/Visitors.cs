@@ -14,9 +14,14 @@ namespace AccessLogic.AccessEntities
         public VisitorMoviments VisitorMovs { get; set; } = new VisitorMoviments();
         public Groups Groups { get; set; } = new Groups();
 
+        /// <summary>
+        /// A number of a stored visitor, or one the terminals give visitors: from the Parameters row's
+        /// visitorsFirstNumber on (0: none), so a visitor new to the database is known as one.
+        /// </summary>
         public bool IsVisitor(int number)
         {
-            return Convert.ToInt32(DataBase.Scalar("SELECT COUNT(*) FROM Visitors WHERE number = @number", "@number", number)) > 0;
+            return Convert.ToInt32(DataBase.Scalar("SELECT COUNT(*) FROM Parameters WHERE (visitorsFirstNumber > 0 AND visitorsFirstNumber <= @number) " +
+                                                   "OR EXISTS (SELECT * FROM Visitors WHERE number = @number)", "@number", number)) > 0;
         }
 
         /// <summary>The id of the visitor with that number, "-1" when there is none.</summary>
@@ -156,11 +161,11 @@ namespace AccessLogic.AccessEntities
             return reason == "";
         }
 
-        /// <summary>The visitor's card requisition is neither returned nor expired at the date.</summary>
+        /// <summary>The visitor has a card requisition neither returned nor expired at the date.</summary>
         private bool HasValidCardRequisition(DateTime date)
         {
-            DataTable requisition = CardReq.GetVisitorCardRequisition(GetVisitor(IdVisitors, false).Rows[0]["idVisitorCardRequisition"].ToString());
-            return requisition.Rows.Count > 0 && !Convert.ToBoolean(requisition.Rows[0]["returned"]) && Convert.ToDateTime(requisition.Rows[0]["expireDate"]) >= date;
+            return Convert.ToInt32(DataBase.Scalar("SELECT COUNT(*) FROM VisitorCardRequisition WHERE idVisitors = @id AND returned = @returned AND expireDate >= @date",
+                                                   "@id", IdVisitors, "@returned", false, "@date", date)) > 0;
         }
 
         /// <summary>The visitor's own schedules on the device at that date, else those of the visitor's groups.</summary>
