@@ -1,5 +1,6 @@
 CREATE TABLE Parameters (allowAccessOnHolidays bit, antiPassbackTime varchar(5), cardBalanceControl bit, inemConverter bit,
-  isAntiPassback bit, isAntiPassbackReset bit, lanvotixConverter bit, parkingLotManager bit, toleranceEntry int, toleranceOut int);
+  isAntiPassback bit, isAntiPassbackReset bit, lanvotixConverter bit, parkingLotManager bit, toleranceEntry int, toleranceOut int,
+  visitorsFirstNumber int);
 CREATE TABLE Users (idUsers varchar(50) PRIMARY KEY, name varchar(100));
 CREATE TABLE SystemAudit (idSystemAudit varchar(50) PRIMARY KEY, idSystemAuditType varchar(50), description varchar(500),
   idUsers varchar(50), extra varchar(500), createdAt datetime);
@@ -11,7 +12,7 @@ CREATE TABLE Devices (idDevices varchar(50) PRIMARY KEY, name varchar(100), ip v
   parkingLotControler bit DEFAULT '0', getFingerPrints bit DEFAULT '0', getFaces bit DEFAULT '0', getPalms bit DEFAULT '0',
   isTimeZoneDevice bit DEFAULT '0', lcdMessage varchar(100), lastCommunication datetime, connected bit DEFAULT '0');
 CREATE TABLE Doors (idDoors int PRIMARY KEY, idDevices varchar(50), doorNumber int, doorName varchar(100), doorMovimentType varchar(50),
-  relayNumber int, relayDenyNumber int);
+  relayNumber int, relayDenyNumber int, sound varchar(200));
 CREATE TABLE CommandsDevices (idCommandsDevices varchar(50) PRIMARY KEY, idDevices varchar(50), idCommandsDevicesType varchar(50),
   command varchar(4000), ack bit DEFAULT '0', createdAt datetime, closedAt datetime, success int, error varchar(500), msg varchar(4000));
 CREATE TABLE MovimentsFromDevice (idDevices varchar(50), dwEnrollNumber int, dwVerifyMode int, dwInOUTMode int, dwWorkCode varchar(50),
@@ -22,7 +23,7 @@ CREATE TABLE CommandsDevicesType (idCommandsDevicesType varchar(50) PRIMARY KEY,
 CREATE TABLE Employees (idEmployees varchar(50) PRIMARY KEY, number int, name varchar(100), deviceName varchar(100),
   password varchar(50), privilege int DEFAULT 0, enable bit DEFAULT '1', hasAccess bit DEFAULT '1', idGroups varchar(50), idTimeZones varchar(50));
 CREATE TABLE Visitors (idVisitors varchar(50) PRIMARY KEY, number int, name varchar(100), password varchar(50), enable bit DEFAULT '1',
-  idVisitorCardRequisition varchar(50));
+  idVisitorCardRequisition varchar(50), allowMasterAssociation bit DEFAULT '0');
 CREATE TABLE DevicesEmployees (idDevices varchar(50), idEmployees varchar(50));
 CREATE TABLE DevicesVisitors (idDevices varchar(50), idVisitors varchar(50));
 CREATE TABLE Cards (idCards varchar(50) PRIMARY KEY, idEmployees varchar(50), number varchar(50), active bit DEFAULT '1', customID int DEFAULT 0,
@@ -41,15 +42,22 @@ CREATE TABLE TimeZones (idTimeZones varchar(50) PRIMARY KEY, numberTimeZones int
 CREATE TABLE Schedules (idSchedules varchar(50) PRIMARY KEY, idEmployees varchar(50), idVisitors varchar(50), idGroups varchar(50),
   idDevices varchar(50), idTimeZones varchar(50), startDate datetime, endDate datetime);
 CREATE TABLE DevicesRestrictTimeZones (idDevices varchar(50), idTimeZones varchar(50));
-CREATE TABLE AccessZones (idAccessZones varchar(50) PRIMARY KEY, code varchar(50), enable bit DEFAULT '1');
+CREATE TABLE AccessZones (idAccessZones varchar(50) PRIMARY KEY, code varchar(50), enable bit DEFAULT '1', capacity int DEFAULT 0,
+  occupation int DEFAULT 0);
 CREATE TABLE AccessZonesDevices (idAccessZones varchar(50), idDevices varchar(50));
 CREATE TABLE EmployeesToDelete (number int);
 CREATE TABLE EmployeesToReactivate (number int);
 CREATE TABLE UsersToProcess (idUsersToProcess varchar(50) PRIMARY KEY, card varchar(50), code varchar(50), activeOrDisable int,
   processed bit DEFAULT '0', status varchar(200));
 CREATE TABLE POSUsers (idEmployees varchar(50), number int, name varchar(100), card varchar(50));
+CREATE TABLE Moviments (idMoviments varchar(50) PRIMARY KEY, idEmployees varchar(50), idVisitors varchar(50), number int,
+  movimentDate datetime, idMovimentsType varchar(50), idMovimentsDirection varchar(50), idDevices varchar(50), idDoors int, infoString varchar(200));
+CREATE TABLE VisitorsAssociations (idVisitors varchar(50), idVisitorsUnder varchar(50));
+CREATE TABLE VisitorsPrintTickets (ticketNumber varchar(50), printDate datetime);
+CREATE TABLE ParkingLotsDevices (idParkingLots varchar(50), idDevices varchar(50));
+CREATE TABLE Holidays (holidayDate datetime);
 
-INSERT INTO Parameters VALUES ('0', '00:00', '0', '0', '0', '0', '0', '0', 0, 0);
+INSERT INTO Parameters VALUES ('0', '00:00', '0', '0', '0', '0', '0', '0', 0, 0, 0);
 INSERT INTO Users VALUES ('00000000-0000-0000-0000-000000000001', 'AccessTrackControlManager');
 INSERT INTO DevicesType VALUES
 ('e21409ee-7079-4eea-975b-3e8f7cbb84fb', 'Generic'),

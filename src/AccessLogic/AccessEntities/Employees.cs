@@ -8,7 +8,10 @@ namespace AccessLogic.AccessEntities
 {
     public class Employees
     {
+        public string IdEmployees { get; set; } = "";
         public string Name { get; set; } = "";
+        public bool Enable { get; set; }
+        public bool HasAccess { get; set; }
         public EmployeeMoviments EmpMoviments { get; set; } = new EmployeeMoviments();
 
         /// <summary>The condition the onlyEnabled flag of the person lookups adds (parameter @enable).</summary>
@@ -34,9 +37,10 @@ namespace AccessLogic.AccessEntities
             return id == null ? "-1" : id.ToString();
         }
 
+        /// <summary>Every employee, with its id in the column "id".</summary>
         public DataTable GetAllEmployees(string filter)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT idEmployees AS id, number, name FROM Employees ORDER BY number");
         }
 
         /// <summary>
@@ -160,16 +164,49 @@ namespace AccessLogic.AccessEntities
             DataBase.Execute("UPDATE Employees SET password = @password WHERE idEmployees = @id", "@password", password, "@id", idEmployee);
         }
 
+        /// <summary>Loads the employee with that number; an unknown number leaves IdEmployees "".</summary>
         public void LoadEmployeeData(int number)
         {
-            throw new NotImplementedException();
+            DataTable employee = DataBase.Query("SELECT * FROM Employees WHERE number = @number", "@number", number);
+            if (employee.Rows.Count > 0)
+            {
+                IdEmployees = employee.Rows[0]["idEmployees"].ToString();
+                Name = employee.Rows[0]["name"].ToString();
+                Enable = Convert.ToBoolean(employee.Rows[0]["enable"]);
+                HasAccess = Convert.ToBoolean(employee.Rows[0]["hasAccess"]);
+            }
         }
 
         public bool HasEmployeeAccess(int number, string idDevice, DateTime movimentDate, int verifyMethod, Doors accessDoor,
                                       bool allowAccessOnHolidays, bool accessDoneByDoor, int toleranceEntry, int toleranceOut,
                                       bool mustCheckAccessSchedules, bool isAntiPassback, int doorID, int eventType, string workCode)
         {
-            throw new NotImplementedException();
+            string reason = "";
+            if (IdEmployees == "")
+                reason = "Funcionário inexistente";
+            else if (!Enable || !HasAccess)
+                reason = "Funcionário sem acesso";
+            else if (!allowAccessOnHolidays && Schedules.IsHoliday(movimentDate))
+                reason = "Feriado";
+            else if (mustCheckAccessSchedules && !Schedules.CoversTime(GetTimeZones(number, idDevice, movimentDate), movimentDate, accessDoor, toleranceEntry, toleranceOut))
+                reason = "Fora do horário";
+            else if (isAntiPassback && Moviments.GetLastGrantedDirection(IdEmployees, null) == Moviments.GetDoorDirection(accessDoor))
+                reason = "Anti-passback";
+
+            EmpMoviments = new EmployeeMoviments(IdEmployees, movimentDate.Day, movimentDate.Month, movimentDate.Year, movimentDate,
+                                                 reason == "" ? Parameters.oidMovimentsTypeAccessGranted : Parameters.oidMovimentsTypeAccessDenied,
+                                                 verifyMethod.ToString(), workCode, false, reason, accessDoor, Moviments.GetDoorDirection(accessDoor),
+                                                 doorID, accessDoneByDoor, false, eventType, idDevice);
+            EmpMoviments.AddMoveDB();
+            return reason == "";
+        }
+
+        /// <summary>The employee's own schedules on the device at that date, else those of the employee's group.</summary>
+        private DataTable GetTimeZones(int number, string idDevice, DateTime date)
+        {
+            Schedules schedules = new Schedules();
+            DataTable own = schedules.GetTimeZonesEmployeesSchedulesFromEmployeeAndDeviceAndDate(IdEmployees, date, idDevice);
+            return own.Rows.Count > 0 ? own : schedules.GetTimeZonesGroupsSchedulesDate(GetEmployeeGroupFromNumber(number), idDevice, date);
         }
     }
 }

@@ -14,9 +14,14 @@ namespace AccessLogic.AccessEntities
         public VisitorMoviments VisitorMovs { get; set; } = new VisitorMoviments();
         public Groups Groups { get; set; } = new Groups();
 
+        /// <summary>
+        /// A number of a stored visitor, or one the terminals give visitors: from the Parameters row's
+        /// visitorsFirstNumber on (0: none), so a visitor new to the database is known as one.
+        /// </summary>
         public bool IsVisitor(int number)
         {
-            return Convert.ToInt32(DataBase.Scalar("SELECT COUNT(*) FROM Visitors WHERE number = @number", "@number", number)) > 0;
+            return Convert.ToInt32(DataBase.Scalar("SELECT COUNT(*) FROM Parameters WHERE (visitorsFirstNumber > 0 AND visitorsFirstNumber <= @number) " +
+                                                   "OR EXISTS (SELECT * FROM Visitors WHERE number = @number)", "@number", number)) > 0;
         }
 
         /// <summary>The id of the visitor with that number, "-1" when there is none.</summary>
@@ -39,7 +44,7 @@ namespace AccessLogic.AccessEntities
 
         public DataTable GetVisitor(string idVisitors, bool onlyEnabled)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT * FROM Visitors WHERE idVisitors = @idVisitors", "@idVisitors", idVisitors);
         }
 
         public DataTable GetVisitorFromNumber(int number, bool onlyEnabled)
@@ -54,9 +59,10 @@ namespace AccessLogic.AccessEntities
                                   Employees.Enabled(onlyEnabled), "@card", card, "@enable", true);
         }
 
+        /// <summary>The visitors associated under a master visitor.</summary>
         public DataTable GetVisitorsAssociationsUnder(string idVisitors)
         {
-            throw new NotImplementedException();
+            return DataBase.Query("SELECT idVisitorsUnder FROM VisitorsAssociations WHERE idVisitors = @idVisitors", "@idVisitors", idVisitors);
         }
 
         /// <summary>
@@ -111,14 +117,77 @@ namespace AccessLogic.AccessEntities
 
         public void DeleteVisitorsPrintTickets()
         {
-            throw new NotImplementedException();
+            DataBase.Execute("DELETE FROM VisitorsPrintTickets");
+        }
+
+        public bool IsTodayPrintedTicket(string ticketNumber)
+        {
+            return Convert.ToInt32(DataBase.Scalar("SELECT COUNT(*) FROM VisitorsPrintTickets WHERE ticketNumber = @ticket AND printDate >= @today",
+                                                   "@ticket", ticketNumber, "@today", DateTime.Today)) > 0;
         }
 
         public bool HasVisitorAccess(int number, string idDevice, DateTime movimentDate, int verifyMethod, Doors accessDoor,
                                      bool allowAccessOnHolidays, bool accessDoneByDoor, bool cardBalanceControl, int toleranceEntry,
                                      int toleranceOut, bool mustCheckAccessSchedules, string cardNumber, bool isAntiPassback, int doorID)
         {
-            throw new NotImplementedException();
+            string reason = "";
+            if (!LoadVisitorData(number))
+                reason = "Visitante inexistente";
+            else if (!Convert.ToBoolean(GetVisitor(IdVisitors, false).Rows[0]["enable"]))
+                reason = "Visitante sem acesso";
+            else if (!HasValidCardRequisition(movimentDate))
+                reason = "Cartão devolvido ou expirado";
+            else if (!allowAccessOnHolidays && Schedules.IsHoliday(movimentDate))
+                reason = "Feriado";
+            else if (mustCheckAccessSchedules && !Schedules.CoversTime(GetTimeZones(idDevice, movimentDate), movimentDate, accessDoor, toleranceEntry, toleranceOut))
+                reason = "Fora do horário";
+            else if (cardBalanceControl && !HasBalance())
+                reason = "Sem saldo";
+            else if (isAntiPassback && Moviments.GetLastGrantedDirection(null, IdVisitors) == Moviments.GetDoorDirection(accessDoor))
+                reason = "Anti-passback";
+
+            VisitorMovs = new VisitorMoviments
+            {
+                IdVisitor = IdVisitors,
+                Number = number,
+                MovimentDate = movimentDate,
+                MovimentType = reason == "" ? Parameters.oidMovimentsTypeAccessGranted : Parameters.oidMovimentsTypeAccessDenied,
+                MovimentsDirectionType = Moviments.GetDoorDirection(accessDoor),
+                InfoString = reason,
+                IdDevice = idDevice,
+                IdDoor = accessDoor.IdDoor
+            };
+            VisitorMovs.AddMoveDB();
+            return reason == "";
+        }
+
+        /// <summary>The visitor has a card requisition neither returned nor expired at the date.</summary>
+        private bool HasValidCardRequisition(DateTime date)
+        {
+            return Convert.ToInt32(DataBase.Scalar("SELECT COUNT(*) FROM VisitorCardRequisition WHERE idVisitors = @id AND returned = @returned AND expireDate >= @date",
+                                                   "@id", IdVisitors, "@returned", false, "@date", date)) > 0;
+        }
+
+        /// <summary>The visitor's own schedules on the device at that date, else those of the visitor's groups.</summary>
+        private DataTable GetTimeZones(string idDevice, DateTime date)
+        {
+            Schedules schedules = new Schedules();
+            DataTable timeZones = schedules.GetTimeZonesVisitorsSchedulesDate(IdVisitors, idDevice, date);
+            if (timeZones.Rows.Count == 0)
+            {
+                LoadVisGroupsSchedules(date);
+                foreach (Groups group in Groups.ListVisitorsGroups)
+                    timeZones.Merge(schedules.GetTimeZonesGroupsSchedulesDate(group.IdGroups, idDevice, date));
+            }
+            return timeZones;
+        }
+
+        /// <summary>The visitor's current account has credit left.</summary>
+        private bool HasBalance()
+        {
+            Acounts account = new Acounts();
+            account.GetVisitorCurrentAcount(IdVisitors);
+            return account.Credit - account.Debit > 0;
         }
     }
 }
