@@ -132,6 +132,16 @@ namespace Tests
             return ((DataTable)user["fingers"]).Rows.Cast<DataRow>().Select(r => r["template"].ToString()).ToArray();
         }
 
+        /// <summary>Puts a send-user request for device 1, runs CheckCommands and gives the closed row's success.</summary>
+        private static int SendUser(ManagerHost host, string payload)
+        {
+            string id = Guid.NewGuid().ToString();
+            Sql("INSERT INTO CommandsDevices (idCommandsDevices, idDevices, idCommandsDevicesType, command, createdAt) VALUES (@id, '1', @type, @payload, @now)",
+                "@id", id, "@type", AccessLogic.Parameters.oidCommandsSendUser, "@payload", payload, "@now", DateTime.Now);
+            host.Run(form => form.CheckCommands());
+            return Count("SELECT success FROM CommandsDevices WHERE idCommandsDevices = @id AND closedAt IS NOT NULL", "@id", id);
+        }
+
         [Fact]
         public void SendUserPutsEmployeeWithShortestCardTemplatesAndSchedule()
         {
@@ -148,8 +158,8 @@ namespace Tests
 
                 using (ManagerHost host = new ManagerHost())
                 {
-                    Assert.True(host.DeviceManager.SetUserDevice("1", 7, true, true, true, false, true, 0, 0));
-                    Assert.False(host.DeviceManager.SetUserDevice("1", 99, true, true, true, false, true, 0, 0));
+                    Assert.Equal(1, SendUser(host, "7|True|True|True|False|True|0|0"));
+                    Assert.Equal(0, SendUser(host, "99|True|True|True|False|True|0|0"));
 
                     DataRow user = UserOn(host, "1", 7);
                     Assert.Equal("Ana", user["name"]);
@@ -176,7 +186,7 @@ namespace Tests
 
                 using (ManagerHost host = new ManagerHost())
                 {
-                    Assert.True(host.DeviceManager.SetVisitorDevice("1", 501, true, true, true, false, true, 99, 0));
+                    Assert.Equal(1, SendUser(host, "501|True|True|True|False|True|99|0"));
 
                     DataRow user = UserOn(host, "1", 501);
                     Assert.Equal("Alexandr", user["name"]);

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text;
 using AccessTrackControlManager;
 using Xunit;
@@ -92,22 +91,26 @@ namespace Tests
         [Fact]
         public void MovementsReachClientsAfterReconnectTCPServer()
         {
-            using (ManagerHost host = new ManagerHost())
+            using (Terminal terminal = new Terminal())
             {
-                using (LinePeer client = LinePeer.ConnectTo(host.TcpPort))
+                TestDatabase.AddDevice("1", terminal.Port);
+                using (ManagerHost host = new ManagerHost())
                 {
-                    client.Send("ReconnectTCPServer");
-                    Assert.Equal("OK ReconnectTCPServer", client.ReadLine());
-                    Assert.True(client.IsClosed());
-                }
+                    Assert.True(terminal.Accept());
+                    using (LinePeer client = LinePeer.ConnectTo(host.TcpPort))
+                    {
+                        client.Send("ReconnectTCPServer");
+                        Assert.Equal("OK ReconnectTCPServer", client.ReadLine());
+                        Assert.True(client.IsClosed());
+                    }
 
-                using (LinePeer client = LinePeer.ConnectTo(host.TcpPort))
-                {
-                    client.Send("Unknown");
-                    Assert.Equal("ERR Unknown", client.ReadLine());
-                    typeof(DeviceManager).GetMethod("broadcastTCPMessage", BindingFlags.NonPublic | BindingFlags.Instance)
-                                         .Invoke(host.DeviceManager, new object[] { Encoding.UTF8.GetBytes("movement\n") });
-                    Assert.Equal("movement", client.ReadLine());
+                    using (LinePeer client = LinePeer.ConnectTo(host.TcpPort))
+                    {
+                        client.Send("Unknown");
+                        Assert.Equal("ERR Unknown", client.ReadLine());
+                        terminal.Connection.Send("card 1");
+                        Assert.NotNull(client.ReadLineStartingWith("OnlineMoviments_SC|"));
+                    }
                 }
             }
         }
