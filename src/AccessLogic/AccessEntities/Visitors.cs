@@ -10,6 +10,7 @@ namespace AccessLogic.AccessEntities
     {
         public string IdVisitors { get; set; } = "";
         public string Name { get; set; } = "";
+        public bool Enable { get; set; }
         public CardRequisition CardReq { get; set; } = new CardRequisition();
         public VisitorMoviments VisitorMovs { get; set; } = new VisitorMoviments();
         public Groups Groups { get; set; } = new Groups();
@@ -31,7 +32,7 @@ namespace AccessLogic.AccessEntities
             return id == null ? "-1" : id.ToString();
         }
 
-        /// <summary>Loads IdVisitors and Name of the visitor with that number; false when there is none.</summary>
+        /// <summary>Loads IdVisitors, Name and Enable of the visitor with that number; false when there is none.</summary>
         public bool LoadVisitorData(int number)
         {
             DataTable visitor = GetVisitorFromNumber(number, false);
@@ -39,6 +40,7 @@ namespace AccessLogic.AccessEntities
                 return false;
             IdVisitors = visitor.Rows[0]["idVisitors"].ToString();
             Name = visitor.Rows[0]["name"].ToString();
+            Enable = Convert.ToBoolean(visitor.Rows[0]["enable"]);
             return true;
         }
 
@@ -133,7 +135,7 @@ namespace AccessLogic.AccessEntities
             string reason = "";
             if (!LoadVisitorData(number))
                 reason = "Visitante inexistente";
-            else if (!Convert.ToBoolean(GetVisitor(IdVisitors, false).Rows[0]["enable"]))
+            else if (!Enable)
                 reason = "Visitante sem acesso";
             else if (!HasValidCardRequisition(movimentDate))
                 reason = "Cartão devolvido ou expirado";
