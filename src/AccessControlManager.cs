@@ -125,6 +125,7 @@ namespace AccessTrackControlManager
             // All terminals are disconnected before the device list is rebuilt from the database.
             _deviceManager.DisconnectAllDevices();
             _deviceManager = new DeviceManager(_acTrack);
+            _tcpManager.DeviceManager = _deviceManager;
             _deviceManager.TCP_Manager = _tcpManager;
         }
         

@@ -84,6 +84,14 @@ namespace Tests
                     client.Send("ReleaseAllDevices");
                     Assert.Equal("OK ReleaseAllDevices", client.ReadLine());
                     Assert.True(terminal.Connection.IsClosed());
+
+                    // The device manager ReconnectDevices builds is the one ReleaseAllDevices releases.
+                    client.Send("ReconnectDevices");
+                    Assert.Equal("OK ReconnectDevices", client.ReadLine());
+                    Assert.True(terminal.Accept());
+                    client.Send("ReleaseAllDevices");
+                    Assert.Equal("OK ReleaseAllDevices", client.ReadLine());
+                    Assert.True(terminal.Connection.IsClosed());
                 }
             }
         }
