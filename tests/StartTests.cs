@@ -1,4 +1,5 @@
 using System.Text;
+using System.Threading;
 using AccessTrackControlManager;
 using Xunit;
 
@@ -48,6 +49,15 @@ namespace Tests
                 Assert.Equal("first", client.ReadLine());
                 Assert.Equal("second", client.ReadLine());
             }
+        }
+
+        [Fact]
+        public void StoppingTheTcpServerAtOnceLeavesTheProgramRunning()
+        {
+            int port = ManagerHost.FreePort();
+            for (int i = 0; i < 100; i++)
+                new TCP_MessagesManager(port, null).StopTCPServer();
+            Thread.Sleep(500);
         }
 
         [Fact]

@@ -55,10 +55,7 @@ namespace AccessTrackControlManager
                     new Thread(() => ServeClient(client)) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException)
-            {
-            }
-            catch (ObjectDisposedException)
+            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
             {
             }
         }
