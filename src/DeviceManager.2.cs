@@ -71,105 +71,110 @@ namespace AccessTrackControlManager
                     {
                         UpdateDeviceLastCommunication(dc.IdDevice);
 
-                        // The terminal is disabled during the write and re-enabled afterwards so
-                        // users can't verify against half-written data.
+                        // The terminal is disabled during the write and re-enabled afterwards, also
+                        // when the write throws, so users can't verify against half-written data.
                         dc.EnableDevice(false);
-
-                        Employees employee = new Employees();
-
-                        DataTable dtEmployeesFromDB = employee.GetEmployee(idEmployee, false);
-                        // Assumes GetEmployee returns at least one row; an unknown idEmployee
-                        // throws here.
-                        int emplNum = Convert.ToInt32(dtEmployeesFromDB.Rows[0]["number"]);
-                        String emplName = dtEmployeesFromDB.Rows[0]["name"].ToString();
-                        String emplPassword = dtEmployeesFromDB.Rows[0]["password"].ToString();
-
-                        // Own card number and custom id default to 0; they stay 0 when the
-                        // employee has no active card.
-                        int emplcardNumberOwn = Convert.ToInt32(0);
-                        UInt32 emplCardNumber = Convert.ToUInt32(0);
-                        int emplCustomid = Convert.ToInt32(0);
-
-                        bool emplIsEnable = Convert.ToBoolean(dtEmployeesFromDB.Rows[0]["enable"]);
-                        bool accessGranted = Convert.ToBoolean(dtEmployeesFromDB.Rows[0]["hasAccess"]);
-
-                        if (dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.U16 ||
-                            dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MF ||
-                            dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.TC_500 ||
-                            dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MA300_STAND ||
-                            dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MA100_HID ||
-                            dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MB10 ||
-                            dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MB160 ||
-                            dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MB360 ||
-                            dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.VP ||
-                            dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.X990 ||
-                            dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.Biostar2)
+                        try
                         {
-                            AccessLogic.AccessEntities.Cards ccDB = new Cards();
-                            DataTable dtEmpCardsDB = ccDB.GetEmployeeRFID_Card(idEmployee);
+                            Employees employee = new Employees();
 
-                            if ((dtEmpCardsDB != null) && (dtEmpCardsDB.Rows.Count > 0))
+                            DataTable dtEmployeesFromDB = employee.GetEmployee(idEmployee, false);
+                            // Assumes GetEmployee returns at least one row; an unknown idEmployee
+                            // throws here.
+                            int emplNum = Convert.ToInt32(dtEmployeesFromDB.Rows[0]["number"]);
+                            String emplName = dtEmployeesFromDB.Rows[0]["name"].ToString();
+                            String emplPassword = dtEmployeesFromDB.Rows[0]["password"].ToString();
+
+                            // Own card number and custom id default to 0; they stay 0 when the
+                            // employee has no active card.
+                            int emplcardNumberOwn = Convert.ToInt32(0);
+                            UInt32 emplCardNumber = Convert.ToUInt32(0);
+                            int emplCustomid = Convert.ToInt32(0);
+
+                            bool emplIsEnable = Convert.ToBoolean(dtEmployeesFromDB.Rows[0]["enable"]);
+                            bool accessGranted = Convert.ToBoolean(dtEmployeesFromDB.Rows[0]["hasAccess"]);
+
+                            if (dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.U16 ||
+                                dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MF ||
+                                dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.TC_500 ||
+                                dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MA300_STAND ||
+                                dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MA100_HID ||
+                                dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MB10 ||
+                                dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MB160 ||
+                                dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.MB360 ||
+                                dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.VP ||
+                                dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.X990 ||
+                                dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.Biostar2)
                             {
-                                bool emplHasActiveCards = HasEmployeeActiveCard(dtEmpCardsDB);
+                                AccessLogic.AccessEntities.Cards ccDB = new Cards();
+                                DataTable dtEmpCardsDB = ccDB.GetEmployeeRFID_Card(idEmployee);
 
-                                if (emplHasActiveCards)
+                                if ((dtEmpCardsDB != null) && (dtEmpCardsDB.Rows.Count > 0))
                                 {
-                                    // Only the first card row is sent, even if several cards exist
-                                    // and the first is not the active one.
-                                    emplCardNumber = Convert.ToUInt32(dtEmpCardsDB.Rows[0]["number"]);
-                                    emplCustomid = Convert.ToInt32(dtEmpCardsDB.Rows[0]["customID"]);
+                                    bool emplHasActiveCards = HasEmployeeActiveCard(dtEmpCardsDB);
+
+                                    if (emplHasActiveCards)
+                                    {
+                                        // The first active card row is sent.
+                                        DataRow activeCard = dtEmpCardsDB.Select("active = True")[0];
+                                        emplCardNumber = Convert.ToUInt32(activeCard["number"]);
+                                        emplCustomid = Convert.ToInt32(activeCard["customID"]);
+                                    }
                                 }
-                            }
 
-                            FingerPrints fp = new FingerPrints();
-                            DataTable dtFP = fp.GetEmployeeFingerPrint(idEmployee);
-                            if (dtFP == null)
-                            {
-                                dtFP = new DataTable();
-                            }
+                                FingerPrints fp = new FingerPrints();
+                                DataTable dtFP = fp.GetEmployeeFingerPrint(idEmployee);
+                                if (dtFP == null)
+                                {
+                                    dtFP = new DataTable();
+                                }
 
-                            ArrayList fingerPrintdata = fp.GetFilteredFingerPrintsList(dtFP, dc.DeviceType, idEmployee);
-                            int pass = -1;
+                                ArrayList fingerPrintdata = fp.GetFilteredFingerPrintsList(dtFP, dc.DeviceType, idEmployee);
+                                int pass = -1;
 
-                            try
-                            {
-                                // A password that isn't numeric is sent as -1.
-                                pass = Convert.ToInt32(emplPassword);
-                            }
-                            catch
-                            {
-                                // ignored
-                            }
+                                try
+                                {
+                                    // A password that isn't numeric is sent as -1.
+                                    pass = Convert.ToInt32(emplPassword);
+                                }
+                                catch
+                                {
+                                    // ignored
+                                }
 
-                            // Visitor numbers are sent as they are; only employee numbers go
-                            // through the INEM number conversion when it is enabled.
-                            if(_acTrack.Param.InemConverter && !visitor.IsVisitor(emplNum))
-                            {
-                                emplNum = AccessLogic.AccessCore.CommonMethods.ConvertInemToDeviceNumber(emplNum);
-                            }
-                            // Group mask passed on to fingerprint serialisation for this device
-                            // family.
-                            int groupMask = 0x300;
-                            int vtz = Convert.ToInt32(aux[0]);
-                            // A time-zone number of 1 is sent to these devices as 0xFF.
-                            if (vtz == 1)
-                            {
-                                vtz = 0xFF;
-                            }
+                                // Visitor numbers are sent as they are; only employee numbers go
+                                // through the INEM number conversion when it is enabled.
+                                if(_acTrack.Param.InemConverter && !visitor.IsVisitor(emplNum))
+                                {
+                                    emplNum = AccessLogic.AccessCore.CommonMethods.ConvertInemToDeviceNumber(emplNum);
+                                }
+                                // Group mask passed on to fingerprint serialisation for this device
+                                // family.
+                                int groupMask = 0x300;
+                                int vtz = Convert.ToInt32(aux[0]);
+                                // A time-zone number of 1 is sent to these devices as 0xFF.
+                                if (vtz == 1)
+                                {
+                                    vtz = 0xFF;
+                                }
 
-                            ret = dc.SetCompleteUserInfo(emplNum, emplName, pass, accessGranted, emplcardNumberOwn, emplCardNumber, fingerPrintdata.Count, FingerprintsToBytes(fingerPrintdata, groupMask), emplCustomid, vtz, new byte[0]);
+                                ret = dc.SetCompleteUserInfo(emplNum, emplName, pass, accessGranted, emplcardNumberOwn, emplCardNumber, fingerPrintdata.Count, FingerprintsToBytes(fingerPrintdata, groupMask), emplCustomid, vtz, new byte[0]);
+                            }
+                            else
+                            {
+                                if (_acTrack.Param.InemConverter && !visitor.IsVisitor(emplNum))
+                                {
+                                    emplNum = AccessLogic.AccessCore.CommonMethods.ConvertInemToDeviceNumber(emplNum);
+                                }
+                                // Devices outside the full-user-info families only receive the
+                                // time-zone list.
+                                ret = dc.SetUserTZ(emplNum, aux);
+                            }
                         }
-                        else
+                        finally
                         {
-                            if (_acTrack.Param.InemConverter && !visitor.IsVisitor(emplNum))
-                            {
-                                emplNum = AccessLogic.AccessCore.CommonMethods.ConvertInemToDeviceNumber(emplNum);
-                            }
-                            // Devices outside the full-user-info families only receive the
-                            // time-zone list.
-                            ret = dc.SetUserTZ(emplNum, aux);
+                            dc.EnableDevice(true);
                         }
-                        dc.EnableDevice(true);
                     }
                 }
 
@@ -806,7 +811,7 @@ VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{
                    
                     // Expects eight ';'-separated fields: three booleans, then proxId key,
                     // combined key, prompt, alert code and auto-enrol seconds. Fewer fields, or a
-                    // parse error, still return true without applying anything.
+                    // parse error, return false without applying anything.
                     string[] values = (parameters.Split(';'));
 
                     if(values.Length > 7)
@@ -829,7 +834,7 @@ VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{
                     _acTrack.AccessLogger.Error("error SetSystemInfo: " + ex.Message, ex);
                 }
 
-                return true;
+                return false;
             }
             return false;
         }

@@ -108,24 +108,27 @@ namespace AccessTrackControlManager
                         if (dtCardRFID != null && dtCardRFID.Rows.Count > 0 && hasCard)
                         {
                             // Card fields stay at their defaults ("0" and 0) unless at least one
-                            // card row is active. The card then chosen is not required to be the
-                            // active one.
+                            // card row is active; the card then chosen is an active one.
                             if (HasEmployeeActiveCard(dtCardRFID))
                             {
                                 try
                                 {
-                                    // Picks the row with the shortest card number; on equal
-                                    // lengths the earliest row wins. With rows "12345678", "1234"
-                                    // and "987", row 2 is chosen.
+                                    // Picks the active row with the shortest card number; on equal
+                                    // lengths the earliest row wins. With active rows "12345678",
+                                    // "1234" and "987", row 2 is chosen.
                                     int maxCards = 0;
+                                    while (!Convert.ToBoolean(dtCardRFID.Rows[maxCards]["active"]))
+                                    {
+                                        maxCards++;
+                                    }
 
                                     if (dtCardRFID.Rows.Count > 1)
                                     {
-                                        int length = dtCardRFID.Rows[0]["number"].ToString().Length; ;
+                                        int length = dtCardRFID.Rows[maxCards]["number"].ToString().Length; ;
 
-                                        for (int i = 1; i < dtCardRFID.Rows.Count; i++)
+                                        for (int i = maxCards + 1; i < dtCardRFID.Rows.Count; i++)
                                         {
-                                            if (dtCardRFID.Rows[i]["number"].ToString().Length < length)
+                                            if (Convert.ToBoolean(dtCardRFID.Rows[i]["active"]) && dtCardRFID.Rows[i]["number"].ToString().Length < length)
                                             {
                                                 maxCards = i;
                                                 length = dtCardRFID.Rows[i]["number"].ToString().Length;

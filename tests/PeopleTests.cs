@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Data;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using AccessLogic.AccessCore;
 using DeviceConnections;
 using Xunit;
@@ -151,6 +152,7 @@ namespace Tests
                 TestDatabase.AddDevice("1", terminal.Port, devicesType: "NBioStation");
                 string idEmployee = Employee(7, "Ana", "1234");
                 Card(idEmployee, "12345678");
+                Card(idEmployee, "99", active: false);
                 Card(idEmployee, "4321");
                 byte[] first = Finger("idEmployees", idEmployee, 0);
                 byte[] second = Finger("idEmployees", idEmployee, 1);
@@ -326,6 +328,8 @@ namespace Tests
                 Sql("INSERT INTO DevicesRestrictTimeZones VALUES ('3', @tz)", "@tz", TimeZone(3));
                 Sql("UPDATE Parameters SET inemConverter = @on", "@on", true);
                 string idEmployee = Employee(7012345, "Ines", "42");
+                Card(idEmployee, "5", active: false);
+                Card(idEmployee, "66");
 
                 using (ManagerHost host = new ManagerHost())
                 {
@@ -333,6 +337,19 @@ namespace Tests
 
                     Assert.Equal("3", UserOn(host, "3", 12345)["timeZone"]);
                     Assert.Equal("255", UserOn(host, "2", 12345)["timeZone"]);
+                    Assert.Equal("66", UserOn(host, "3", 12345)["card"]);
+
+                    // An unknown employee fails the push, and the terminal takes reads again.
+                    Assert.ThrowsAny<Exception>(() => host.DeviceManager.SetUserSchedule("tz1", "unknown"));
+                    foreach (Terminal terminal in new[] { restricted, open, failing })
+                    {
+                        Assert.True(terminal.Accept());
+                        terminal.Connection.Send("verify 9");
+                    }
+                    string[] ids = { "3", "2", "4" };
+                    for (int i = 0; i < 50 && !ids.All(id => Device(host, id).ReadSystemInfo().Contains("logs=1")); i++)
+                        Thread.Sleep(100);
+                    Assert.All(ids, id => Assert.Contains("logs=1", Device(host, id).ReadSystemInfo()));
                 }
             }
         }
