@@ -152,7 +152,7 @@ namespace AccessTrackControlManager
         {
             try
             {
-                string deviceKey = string.Empty;
+                string message = string.Empty;
 
                 Employees employees = new Employees();
                 
@@ -167,16 +167,16 @@ namespace AccessTrackControlManager
                     // fails or is disabled is only logged and is not retried from this queue.
                     employees.DeleteEmployeesToDelete(number.ToString());
 
-                    foreach (string dKey in _deviceManager.DeviceList.Keys)
+                    foreach (string deviceKey in _deviceManager.DeviceList.Keys)
                     {
-                        DeviceConnections.DeviceConnection deviceConnection = (DeviceConnections.DeviceConnection)_deviceManager.DeviceList[dKey];
+                        DeviceConnections.DeviceConnection deviceConnection = (DeviceConnections.DeviceConnection)_deviceManager.DeviceList[deviceKey];
 
                         // Disabled terminals are skipped for deletion, reactivation and card
                         // processing alike.
                         if (deviceConnection.Enable)
                         {
                             //update device
-                            bool result = _deviceManager.DeleteUsers(dKey, Convert.ToInt32(number), out deviceKey);
+                            bool result = _deviceManager.DeleteUsers(deviceKey, Convert.ToInt32(number), out message);
                             _acTrack.AccessLogger.Debug(String.Format("Result of delete number {0} From device {1}: {2}", number, deviceConnection.Name, result));
                         }
                     }
@@ -193,14 +193,14 @@ namespace AccessTrackControlManager
                     // contacted.
                     employees.DeleteEmployeesToReactivate(number.ToString());
 
-                    foreach (string deviceKey1 in _deviceManager.DeviceList.Keys)
+                    foreach (string deviceKey in _deviceManager.DeviceList.Keys)
                     {
-                        DeviceConnections.DeviceConnection deviceConnection = (DeviceConnections.DeviceConnection)_deviceManager.DeviceList[deviceKey1];
+                        DeviceConnections.DeviceConnection deviceConnection = (DeviceConnections.DeviceConnection)_deviceManager.DeviceList[deviceKey];
 
                         if (deviceConnection.Enable)
                         {
                             //update device
-                            bool result = _deviceManager.SetUserDevice(deviceKey1, Convert.ToInt32(number), 
+                            bool result = _deviceManager.SetUserDevice(deviceKey, Convert.ToInt32(number), 
                                                     Convert.ToBoolean(true), 
                                                     Convert.ToBoolean(true), 
                                                     Convert.ToBoolean(true), 
@@ -281,7 +281,7 @@ namespace AccessTrackControlManager
                                                         Convert.ToInt32(dtEmployee.Rows[0]["number"]), dc.Name));
                                             bool result = _deviceManager.DeleteUsers(drDevice["idDevices"].ToString(),
                                                                                         Convert.ToInt32(dtEmployee.Rows[0]["number"]),
-                                                                                        out deviceKey);
+                                                                                        out message);
                                             _acTrack.AccessLogger.Debug(String.Format("Result of disable number {0} From device {1}: {2}",
                                                                                             Convert.ToInt32(dtEmployee.Rows[0]["number"]),
                                                                                             dc.Name,
@@ -331,7 +331,7 @@ namespace AccessTrackControlManager
                                                 //delete from device
                                                 bool result = _deviceManager.DeleteUsers(drDevice["idDevices"].ToString(),
                                                                                             Convert.ToInt32(dtVisitor.Rows[0]["number"]),
-                                                                                            out deviceKey);
+                                                                                            out message);
                                                 _acTrack.AccessLogger.Debug(String.Format("Result of disable number {0} From device {1}: {2}",
                                                                                                 Convert.ToInt32(dtVisitor.Rows[0]["number"]),
                                                                                                 dc.Name,
@@ -387,11 +387,11 @@ namespace AccessTrackControlManager
         /// </summary>
         public void SupremaSchedule()
         {
-            string deviceKey = string.Empty;
+            string idDevice = string.Empty;
 
-            foreach (string deviceKey1 in _deviceManager.DeviceList.Keys)
+            foreach (string deviceKey in _deviceManager.DeviceList.Keys)
             {
-                DeviceConnections.DeviceConnection dc = (DeviceConnections.DeviceConnection)_deviceManager.DeviceList[deviceKey1];
+                DeviceConnections.DeviceConnection dc = (DeviceConnections.DeviceConnection)_deviceManager.DeviceList[deviceKey];
 
                 if (dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.Suprema ||
                         dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.SupremaBiostaion2 ||
@@ -416,7 +416,7 @@ namespace AccessTrackControlManager
                         {
                             // The device's own IdDevice is used as the key for the push, not the
                             // loop key.
-                            deviceKey = dc.IdDevice;
+                            idDevice = dc.IdDevice;
 
                             Employees employees = new AccessLogic.AccessEntities.Employees();
                             Schedules schedules = new Schedules();
@@ -455,7 +455,7 @@ namespace AccessTrackControlManager
 
 
                                     _deviceManager.SetUserDevice(
-                                                deviceKey,
+                                                idDevice,
                                                 Convert.ToInt32(number),
                                                 Convert.ToBoolean(password),
                                                 Convert.ToBoolean(card),
@@ -680,42 +680,40 @@ namespace AccessTrackControlManager
                     {
                         string idCommandsDevices = dtCommands.Rows[index]["idCommandsDevices"].ToString();
                         string idDevices = dtCommands.Rows[index]["idDevices"].ToString();
-                        // The column names cross over here. The type id is read from
-                        // idCommandsDevicesType, and the payload from the command column.
-                        string command = dtCommands.Rows[index]["idCommandsDevicesType"].ToString();
-                        string commandType = dtCommands.Rows[index]["command"].ToString();
+                        string commandType = dtCommands.Rows[index]["idCommandsDevicesType"].ToString();
+                        string command = dtCommands.Rows[index]["command"].ToString();
                         int success = 0;
                         string error = string.Empty;
                         string msg = string.Empty;
 
                         // Connect is marked successful whatever ConnectDevice returns. Any text it
                         // returns is stored as the error next to success 1.
-                        if (command == AccessLogic.Parameters.oidCommandsConnect)
+                        if (commandType == AccessLogic.Parameters.oidCommandsConnect)
                         {
                             error = _deviceManager.ConnectDevice(idDevices, false);
                             success = 1;
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsDeleteAdministrators)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsDeleteAdministrators)
                         {
                             if (_deviceManager.DeleteAdmin(idDevices, out error))
                                 success = 1;
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsDeleteEvents)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsDeleteEvents)
                         {
-                            if (_deviceManager.DeleteInbioDeviceEvents(idDevices, commandType, out error))
+                            if (_deviceManager.DeleteInbioDeviceEvents(idDevices, command, out error))
                                 success = 1;
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsDeleteMovements)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsDeleteMovements)
                         {
                             if (_deviceManager.DelLog(idDevices, out error))
                                 success = 1;
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsDeleteMulticard)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsDeleteMulticard)
                         {
                             // The payload must hold seven pipe-separated fields. With fewer, the
                             // index throws into the outer catch, which stops the whole batch, and
                             // this row and the ones after it are not updated.
-                            string[] param = commandType.Split('|');
+                            string[] param = command.Split('|');
                             string multicard_Number = param[0].ToString();
                             string multicard_UserNumber = param[1].ToString();
                             string multicard_FUNKEY = param[2].ToString();
@@ -735,9 +733,9 @@ namespace AccessTrackControlManager
                                 out error))
                                 success = 1;
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsDeleteUsers)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsDeleteUsers)
                         {
-                            int userNumber = Convert.ToInt32(commandType);
+                            int userNumber = Convert.ToInt32(command);
 
                             // A user number of 0 is never sent to the terminal, and the command
                             // closes with success 0.
@@ -748,28 +746,28 @@ namespace AccessTrackControlManager
                                     success = 1;
                             }
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsDisconnect)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsDisconnect)
                         {
                             
                             _deviceManager.DisconnectDevice(idDevices, out error);
                             success = 1;
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsEnrollUsers)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsEnrollUsers)
                         {
                             byte[] m = _deviceManager.StartEnroll(idDevices);
-                            int userNumber = Convert.ToInt32(commandType);
+                            int userNumber = Convert.ToInt32(command);
 
                             success = 1;
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsGetMovements)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsGetMovements)
                         {
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsGetStatus)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsGetStatus)
                         {
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsGetUsers)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsGetUsers)
                         {
-                            int userNumber = Convert.ToInt32(commandType);
+                            int userNumber = Convert.ToInt32(command);
                             bool getSuccess = false;
                             DataTable dtuser = _deviceManager.GetUsersOnDevice(idDevices, userNumber, out getSuccess);
                             if (getSuccess)
@@ -991,19 +989,19 @@ namespace AccessTrackControlManager
                                 }
                             }
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsGrantAccess)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsGrantAccess)
                         {
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsReadCard)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsReadCard)
                         {
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsReadConfig)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsReadConfig)
                         {
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsReadSystemInfo)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsReadSystemInfo)
                         {
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsSendUser)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsSendUser)
                         {
                             try
                             {
@@ -1011,7 +1009,7 @@ namespace AccessTrackControlManager
                                 // number, enabled, card, fingerprint, face, password, time zone,
                                 // source mode. A short or malformed payload throws into the catch
                                 // below, so success stays 0 and the command is still closed.
-                                string[] param = commandType.Split('|');
+                                string[] param = command.Split('|');
                                 int userNumber = Convert.ToInt32(param[0]);
                                 bool enabled = Convert.ToBoolean(param[1]);
                                 bool hasRFID = Convert.ToBoolean(param[2]);
@@ -1061,34 +1059,34 @@ namespace AccessTrackControlManager
                                 _acTrack.AccessLogger.Error("Error send user to device!", e);
                             }
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsSetAccessTime)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsSetAccessTime)
                         {
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsSetClockTime)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsSetClockTime)
                         {
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsSetDeviceSchedule)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsSetDeviceSchedule)
                         {
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsSetEvents)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsSetEvents)
                         {
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsSetInbioData)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsSetInbioData)
                         {
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsSetMulticard)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsSetMulticard)
                         {
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsSetParameters)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsSetParameters)
                         {
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsSetSchedule)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsSetSchedule)
                         {
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsSetSystemInfo)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsSetSystemInfo)
                         {
                         }
-                        else if (command == AccessLogic.Parameters.oidCommandsSetUserSchedule)
+                        else if (commandType == AccessLogic.Parameters.oidCommandsSetUserSchedule)
                         {
                         }
                         // Every row read is closed, including the types with empty branches, which
@@ -1248,7 +1246,7 @@ namespace AccessTrackControlManager
         private bool AddNewVisitorData(int number, string name, string password, bool hasFingerPrint, bool hasCard, object fingerData, string cardData, AccessLogic.AccessDevices.Devices.DeviceType devType, string idDevice, bool enable, bool hasFace, object faceData)
         {
             DataTable dtFingers = new DataTable();
-            Visitors e = new Visitors();
+            Visitors v = new Visitors();
             Cards c = new Cards();
             FingerPrints fp = new FingerPrints();
 
@@ -1257,7 +1255,7 @@ namespace AccessTrackControlManager
             Faces f = new Faces();
             ArrayList userFaces = new ArrayList();
 
-            string idVisitor = e.AddOrUpdateVisitor(number,
+            string idVisitor = v.AddOrUpdateVisitor(number,
                                         name,
                                         string.Empty,
                                         string.Empty,
@@ -1353,7 +1351,7 @@ namespace AccessTrackControlManager
                 Devices d = new Devices();
                 // The argument order is visitor then device. AddUserToDevice takes device then
                 // employee.
-                d.AddVisitorToDevice(e.IdVisitors, idDevice);
+                d.AddVisitorToDevice(v.IdVisitors, idDevice);
                 return true;
             }
 
@@ -1459,13 +1457,13 @@ namespace AccessTrackControlManager
             DataTable dtFingers = new DataTable();
             ArrayList userFingers = new ArrayList();
             FingerPrints fp = new FingerPrints();
-            Visitors e = new Visitors();
+            Visitors v = new Visitors();
 
             DataTable dtFaces = new DataTable();
             Faces f = new Faces();
             ArrayList userFaces = new ArrayList();
 
-            e.UpdateVisitor(idVisitor, password);
+            v.UpdateVisitor(idVisitor, password);
 
             if (hasFingerPrint)
             {
@@ -1513,7 +1511,7 @@ namespace AccessTrackControlManager
                 // Unreturned cards are returned only when the terminal card differs from the one
                 // the visitor already holds. A matching card skips this step and is requisitioned
                 // again below.
-                if (e.VisitorAlreadyHasCard(idVisitor) != cardData)
+                if (v.VisitorAlreadyHasCard(idVisitor) != cardData)
                 {
                     Cards c = new Cards();
                     DataTable unreturnedCards = cr.GetAllVisitorsUnreturnedCard();
@@ -1726,9 +1724,9 @@ namespace AccessTrackControlManager
                     {
                         string idCommandsDevices = dtCommands.Rows[index]["idCommandsDevices"].ToString();
                         string idDevices = dtCommands.Rows[index]["idDevices"].ToString();
-                        string commmand = dtCommands.Rows[index]["command"].ToString();
+                        string command = dtCommands.Rows[index]["command"].ToString();
                         
-                        int accNumber = Convert.ToInt32(commmand);
+                        int accNumber = Convert.ToInt32(command);
                         _deviceManager.GrantAccessDevice(idDevices, accNumber);
 
                         // Grants are closed as successful whatever the device call did.

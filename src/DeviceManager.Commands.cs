@@ -26,7 +26,7 @@ namespace AccessTrackControlManager
 
             // Holds one time-zone number per device; it is cleared for each device so only index 0
             // is used.
-            ArrayList aux = new ArrayList();
+            ArrayList timeZoneNumbers = new ArrayList();
             AccessLogic.AccessEntities.AccessTimeZone at = new AccessLogic.AccessEntities.AccessTimeZone();
             at.LoadAccessTimeZone(idTimezone);
 
@@ -36,19 +36,19 @@ namespace AccessTrackControlManager
                 DeviceConnection dc = (DeviceConnection)_acTrack.Devs.AllDevices[iddevice];
                 if (_acTrack.Devs.IsTimeZoneDevice(dc) && dc.Enable)
                 {
-                    aux.Clear();
+                    timeZoneNumbers.Clear();
                     string idTimeZonesDevice = drt.GetFirstDeviceRestrictTimezone(dc.IdDevice);
                     // A device with its own restricting time zone ("0" and "-1" mean none)
                     // overrides the requested one; the others get idTimezone.
                     if (idTimeZonesDevice != "0" && idTimeZonesDevice != "-1")
                     {
                         at.LoadAccessTimeZone(idTimeZonesDevice);
-                        aux.Add(at.NumberTimeZones);
+                        timeZoneNumbers.Add(at.NumberTimeZones);
                     }
                     else
                     {
                         at.LoadAccessTimeZone(idTimezone);
-                        aux.Add(at.NumberTimeZones);
+                        timeZoneNumbers.Add(at.NumberTimeZones);
                     }
 
                     if (dc.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.U16 ||
@@ -148,17 +148,17 @@ namespace AccessTrackControlManager
                                 {
                                     emplNum = AccessLogic.AccessCore.CommonMethods.ConvertInemToDeviceNumber(emplNum);
                                 }
-                                // Group mask passed on to fingerprint serialisation for this device
-                                // family.
-                                int groupMask = 0x300;
-                                int vtz = Convert.ToInt32(aux[0]);
+                                // Every template is packed into a fixed 768-byte slot for
+                                // FingerprintsToBytes.
+                                int templateSize = 0x300;
+                                int vtz = Convert.ToInt32(timeZoneNumbers[0]);
                                 // A time-zone number of 1 is sent to these devices as 0xFF.
                                 if (vtz == 1)
                                 {
                                     vtz = 0xFF;
                                 }
 
-                                ret = dc.SetCompleteUserInfo(emplNum, emplName, pass, accessGranted, emplcardNumberOwn, emplCardNumber, fingerPrintdata.Count, FingerprintsToBytes(fingerPrintdata, groupMask), emplCustomid, vtz, new byte[0]);
+                                ret = dc.SetCompleteUserInfo(emplNum, emplName, pass, accessGranted, emplcardNumberOwn, emplCardNumber, fingerPrintdata.Count, FingerprintsToBytes(fingerPrintdata, templateSize), emplCustomid, vtz, new byte[0]);
                             }
                             else
                             {
@@ -168,7 +168,7 @@ namespace AccessTrackControlManager
                                 }
                                 // Devices outside the full-user-info families only receive the
                                 // time-zone list.
-                                ret = dc.SetUserTZ(emplNum, aux);
+                                ret = dc.SetUserTZ(emplNum, timeZoneNumbers);
                             }
                         }
                         finally

@@ -29,7 +29,7 @@ namespace AccessTrackControlManager
         /// false.
         /// </summary>
         public bool SetUserDevice(string deviceID, int enrollNumber, bool hasPassword, bool hasCard, bool hasFingerPrint,
-            bool hasFace, bool hasAccess, int previlege, int doorsInBio)
+            bool hasFace, bool hasAccess, int privilege, int doorsInBio)
         {
             // A device ID of "0" is treated as nothing to send and counts as success.
             if (deviceID != "0")
@@ -101,8 +101,8 @@ namespace AccessTrackControlManager
                         string intCardNumber = "0";
                         uint cardNumber = 0;
                         int integrationID = 0;
-                        string OtherCardNumber = "";
-                        string OtherCardNumberIntegration = "";
+                        string otherCardNumber = "";
+                        string otherCardNumberIntegration = "";
 
                         DataTable dtCardRFID = card.GetEmployeeRFID_Card(idEmp);
                         if (dtCardRFID != null && dtCardRFID.Rows.Count > 0 && hasCard)
@@ -116,21 +116,21 @@ namespace AccessTrackControlManager
                                     // Picks the active row with the shortest card number; on equal
                                     // lengths the earliest row wins. With active rows "12345678",
                                     // "1234" and "987", row 2 is chosen.
-                                    int maxCards = 0;
-                                    while (!Convert.ToBoolean(dtCardRFID.Rows[maxCards]["active"]))
+                                    int shortestCard = 0;
+                                    while (!Convert.ToBoolean(dtCardRFID.Rows[shortestCard]["active"]))
                                     {
-                                        maxCards++;
+                                        shortestCard++;
                                     }
 
                                     if (dtCardRFID.Rows.Count > 1)
                                     {
-                                        int length = dtCardRFID.Rows[maxCards]["number"].ToString().Length; ;
+                                        int length = dtCardRFID.Rows[shortestCard]["number"].ToString().Length; ;
 
-                                        for (int i = maxCards + 1; i < dtCardRFID.Rows.Count; i++)
+                                        for (int i = shortestCard + 1; i < dtCardRFID.Rows.Count; i++)
                                         {
                                             if (Convert.ToBoolean(dtCardRFID.Rows[i]["active"]) && dtCardRFID.Rows[i]["number"].ToString().Length < length)
                                             {
-                                                maxCards = i;
+                                                shortestCard = i;
                                                 length = dtCardRFID.Rows[i]["number"].ToString().Length;
                                             }
 
@@ -141,8 +141,8 @@ namespace AccessTrackControlManager
                                     // later sent under enrollNumber + NumberToAddTwoCards.
                                     if (currentDevice.NeedSentTwoCards && currentDevice.NumberToAddTwoCards > 0)
                                     {
-                                        OtherCardNumber = dtCardRFID.Rows[maxCards]["number"].ToString();
-                                        OtherCardNumberIntegration = dtCardRFID.Rows[maxCards]["numberIntegration"].ToString();
+                                        otherCardNumber = dtCardRFID.Rows[shortestCard]["number"].ToString();
+                                        otherCardNumberIntegration = dtCardRFID.Rows[shortestCard]["numberIntegration"].ToString();
                                     }
 
                                     // Integrated devices that need conversion get the integration
@@ -150,22 +150,22 @@ namespace AccessTrackControlManager
                                     // raw number below.
                                     if (currentDevice.IsIntegrated && currentDevice.NeedCardConversion)
                                     {
-                                        intCardNumber = dtCardRFID.Rows[maxCards]["numberIntegration"].ToString();
+                                        intCardNumber = dtCardRFID.Rows[shortestCard]["numberIntegration"].ToString();
                                     }
 
 
                                     if (intCardNumber == "" || intCardNumber == "0")
                                     {
-                                        intCardNumber = dtCardRFID.Rows[maxCards]["number"].ToString();
+                                        intCardNumber = dtCardRFID.Rows[shortestCard]["number"].ToString();
 
                                         // Raw numbers that do not fit below uint.MaxValue are sent
                                         // as 1 in the numeric card field. The full number still
                                         // travels as the string intCardNumber.
-                                        ulong number = Convert.ToUInt64(dtCardRFID.Rows[maxCards]["number"]);
+                                        ulong number = Convert.ToUInt64(dtCardRFID.Rows[shortestCard]["number"]);
 
                                         if (number < uint.MaxValue)
                                         {
-                                            cardNumber = Convert.ToUInt32(dtCardRFID.Rows[maxCards]["number"]);
+                                            cardNumber = Convert.ToUInt32(dtCardRFID.Rows[shortestCard]["number"]);
                                         }
                                         else
                                         {
@@ -176,7 +176,7 @@ namespace AccessTrackControlManager
 
                                     // A failure here, or anywhere above in this block, is logged,
                                     // and whatever card values were already set are kept.
-                                    integrationID = Convert.ToInt32(dtCardRFID.Rows[maxCards]["customID"]);
+                                    integrationID = Convert.ToInt32(dtCardRFID.Rows[shortestCard]["customID"]);
 
 
                                 }
@@ -312,10 +312,10 @@ namespace AccessTrackControlManager
                             try
                             {
                                 string groupFromNumber = emp.GetEmployeeGroupFromNumber(enrollNumber);
-                                int test = -1;
-                                if (int.TryParse(groupFromNumber, out test))
+                                int groupNumber = -1;
+                                if (int.TryParse(groupFromNumber, out groupNumber))
                                 {
-                                    idGroup = test.ToString();
+                                    idGroup = groupNumber.ToString();
                                 }
                                 else
                                 {
@@ -334,18 +334,18 @@ namespace AccessTrackControlManager
                             _acTrack.AccessLogger.Debug("send user: " + enrollNumber + ", to device: " + name);
                             // hasAccess is passed twice on purpose; it fills two separate
                             // parameters of SetUserInfo.
-                            sucessSetingUserInfo = currentDevice.SetUserInfo(enrollNumber, name, password.ToString(), previlege,
+                            sucessSetingUserInfo = currentDevice.SetUserInfo(enrollNumber, name, password.ToString(), privilege,
                                                                                             hasAccess, intCardNumber, hasAccess, idGroup, startDate, endDate);
 
 
                             // The second card goes out as its own user, offset by
                             // NumberToAddTwoCards. The pauses keep it apart from the first send.
                             // Its result is not checked.
-                            if (OtherCardNumber != "" && OtherCardNumberIntegration != "")
+                            if (otherCardNumber != "" && otherCardNumberIntegration != "")
                             {
                                 Thread.Sleep(500);
-                                currentDevice.SetUserInfo(enrollNumber + currentDevice.NumberToAddTwoCards, name, password.ToString(), previlege,
-                                hasAccess, OtherCardNumberIntegration, hasAccess, idGroup, startDate, endDate);
+                                currentDevice.SetUserInfo(enrollNumber + currentDevice.NumberToAddTwoCards, name, password.ToString(), privilege,
+                                hasAccess, otherCardNumberIntegration, hasAccess, idGroup, startDate, endDate);
                                 Thread.Sleep(500);
                             }
 
@@ -490,7 +490,7 @@ namespace AccessTrackControlManager
 
                             if (devHasSchedule)
                             {
-                                sucessSetingUserInfo = currentDevice.SetCompleteUserInfo(enrollNumber, name, userPassword, hasAccess, previlege,
+                                sucessSetingUserInfo = currentDevice.SetCompleteUserInfo(enrollNumber, name, userPassword, hasAccess, privilege,
                                     cardNumber, alFingerPrints.Count, FingerprintsToBytes(alFingerPrints, templateSize), integrationID, tmZone, new byte[0]);
                             }
                             else
@@ -506,7 +506,7 @@ namespace AccessTrackControlManager
                         // second card user gets its own schedule as well.
                         ScheduleToInBio(currentDevice, idEmp, enrollNumber, doorsInBio);
 
-                        if (OtherCardNumber != "" && OtherCardNumberIntegration != "")
+                        if (otherCardNumber != "" && otherCardNumberIntegration != "")
                         {
                             Thread.Sleep(500);
                             ScheduleToInBio(currentDevice, idEmp, enrollNumber + currentDevice.NumberToAddTwoCards, doorsInBio);

@@ -35,8 +35,8 @@ namespace AccessTrackControlManager
                             DataTable dt = dev1.GetUsersInDevice(idDevices);
                             if (dt == null)
                                 return;
-                            DataTable dtVistor = dev1.GetVisitorsInDevice(idDevices);
-                            if (dtVistor == null)
+                            DataTable dtVisitor = dev1.GetVisitorsInDevice(idDevices);
+                            if (dtVisitor == null)
                                 return;
                         }
                     }
@@ -119,7 +119,7 @@ namespace AccessTrackControlManager
         }
 
         public bool SetVisitorDevice(string deviceID, int enrollNumber, bool hasPassword, bool hasCard, bool hasFingerPrint,
-            bool hasFace, bool hasAccess, int previlege, int doorsInBio)
+            bool hasFace, bool hasAccess, int privilege, int doorsInBio)
         {
             // Device id "0" is treated as no device and counts as success without any call to
             // hardware.
@@ -150,24 +150,24 @@ namespace AccessTrackControlManager
                 //buscar as informações dos visitantes que serão enviados para o dispositivo
                 Visitors visitor = new Visitors();
                 AccessLogic.AccessDevices.Devices acDevices = new AccessLogic.AccessDevices.Devices();
-                DataTable dtEmployee = visitor.GetVisitorFromNumber(enrollNumber, false);
+                DataTable dtVisitor = visitor.GetVisitorFromNumber(enrollNumber, false);
                 // Rows[0] is read without a row count check, so an unknown enrollNumber throws
                 // here rather than returning false.
-                string idEmployee = dtEmployee.Rows[0]["idVisitors"].ToString();
+                string idVisitor = dtVisitor.Rows[0]["idVisitors"].ToString();
 
                 // BIO_KEYPAD readers only get the visitor-to-device link recorded in the database;
                 // nothing is written to the reader itself.
                 if (dev.DeviceType == DeviceConnection.DevicesType.BIO_KEYPAD ||
                     dev.TimeTrackDeviceType == DeviceConnection.TimeTrackDevicesType.BIO_KEYPAD)
                 {
-                    if(!acDevices.IsVisitorAlreadyInDevice(dev.IdDevice, idEmployee))
+                    if(!acDevices.IsVisitorAlreadyInDevice(dev.IdDevice, idVisitor))
                     {
-                        acDevices.AddVisitorToDevice(idEmployee, dev.IdDevice);
+                        acDevices.AddVisitorToDevice(idVisitor, dev.IdDevice);
                     }
                     return true;
                 }
 
-                string userName = dtEmployee.Rows[0]["name"].ToString();
+                string userName = dtVisitor.Rows[0]["name"].ToString();
                 // The name is cut to at most 8 characters before it goes to the reader, e.g.
                 // "Alexandra" becomes "Alexandr".
                 if (userName.Length > 8)
@@ -178,7 +178,7 @@ namespace AccessTrackControlManager
                 // sent as "0".
                 try
                 {
-                    password = Convert.ToInt32(dtEmployee.Rows[0]["password"]);
+                    password = Convert.ToInt32(dtVisitor.Rows[0]["password"]);
                 }
                 catch
                 {
@@ -188,7 +188,7 @@ namespace AccessTrackControlManager
                 CardRequisition cr = new CardRequisition();
                 uint cardNumber = 0;
                 int cardType = 0;
-                string idCardRequisition = dtEmployee.Rows[0]["idVisitorCardRequisition"].ToString();
+                string idCardRequisition = dtVisitor.Rows[0]["idVisitorCardRequisition"].ToString();
                 if (idCardRequisition != "")
                 {
                     Guid guid;
@@ -208,7 +208,7 @@ namespace AccessTrackControlManager
 
                 //buscar as impressoes digitais, se usuario nao tiver impressão carregar com datatable vazia
                 FingerPrints fp = new FingerPrints();
-                DataTable dtFinger = fp.GetVisitorFingerPrint(idEmployee);
+                DataTable dtFinger = fp.GetVisitorFingerPrint(idVisitor);
                 // An empty table stands for no fingerprints, so the loop below sends nothing when
                 // hasFingerPrint is false or none were found.
                 if (dtFinger == null || hasFingerPrint == false)
@@ -222,10 +222,10 @@ namespace AccessTrackControlManager
                 _acTrack.AccessLogger.Debug("send visitor: " + enrollNumber);
 
                 //passar para inbio o grupo em que os usuarios estao agrupados
-                string StartTime = "";
-                string EndTime = "";
+                string startTime = "";
+                string endTime = "";
                 Schedules schV = new Schedules();
-                DataTable dtSchVist = schV.GetTimeZonesVisitorsSchedulesDate(idEmployee, dev.IdDevice, DateTime.Now);
+                DataTable dtSchVist = schV.GetTimeZonesVisitorsSchedulesDate(idVisitor, dev.IdDevice, DateTime.Now);
                 if (dtSchVist == null || dtSchVist.Rows.Count == 0)
                 {
                     visitor.LoadVisitorData(enrollNumber);
@@ -249,8 +249,8 @@ namespace AccessTrackControlManager
                         // Dates go to the reader as yyyyMMdd, e.g. a start of 5 March 2024 becomes
                         // "20240305". If either column fails to convert, the error is logged and
                         // any empty string is sent, so the record still goes out.
-                        StartTime = Convert.ToDateTime(dtSchVist.Rows[0]["startDate"]).ToString("yyyyMMdd");
-                        EndTime = Convert.ToDateTime(dtSchVist.Rows[0]["endDate"]).ToString("yyyyMMdd");
+                        startTime = Convert.ToDateTime(dtSchVist.Rows[0]["startDate"]).ToString("yyyyMMdd");
+                        endTime = Convert.ToDateTime(dtSchVist.Rows[0]["endDate"]).ToString("yyyyMMdd");
                     }
                     catch (Exception ex)
                     {
@@ -266,7 +266,7 @@ namespace AccessTrackControlManager
                     hasAccess,
                     cardNumber.ToString(),
                     hasAccess, "",
-                     StartTime, EndTime);
+                     startTime, endTime);
                 _acTrack.AccessLogger.Debug("sucessSetingUserInfo " + success);
 
                 dev.RefreshData();
@@ -274,20 +274,20 @@ namespace AccessTrackControlManager
                 AccessLogic.AccessDevices.Devices acDev = new AccessLogic.AccessDevices.Devices();
                 // The link is recorded after SetUserInfo whether or not that call succeeded; the
                 // existence check prevents duplicate rows.
-                if (!acDev.IsVisitorAlreadyInDevice(dev.IdDevice, idEmployee))
+                if (!acDev.IsVisitorAlreadyInDevice(dev.IdDevice, idVisitor))
                 {
-                    acDev.AddVisitorToDevice(idEmployee, dev.IdDevice);
+                    acDev.AddVisitorToDevice(idVisitor, dev.IdDevice);
                 }
 
                 //enviar para o dispositivo todas as impressoes digitais
-                ArrayList arrListFinger = fp.GetFilteredFingerPrintsList(dtFinger, dev.DeviceType, idEmployee);
+                ArrayList arrListFinger = fp.GetFilteredFingerPrintsList(dtFinger, dev.DeviceType, idVisitor);
                 for (int i = 0; i < arrListFinger.Count; i++)
                 {
-                    bool successFINGER = true;
+                    bool successFinger = true;
                     FingerPrints fpEmp = (FingerPrints)arrListFinger[i];
                     if (dev.DeviceType == DeviceConnection.DevicesType.MA500B ||
                         dev.DeviceType == DeviceConnection.DevicesType.MA500S)
-                        successFINGER = dev.SetEnrollData(enrollNumber, fpEmp.Index, 0, fpEmp.TemplateStr, Convert.ToInt32(fpEmp.Password), fpEmp.TemplateBytes);
+                        successFinger = dev.SetEnrollData(enrollNumber, fpEmp.Index, 0, fpEmp.TemplateStr, Convert.ToInt32(fpEmp.Password), fpEmp.TemplateBytes);
                     else if (dev.DeviceType == DeviceConnection.DevicesType.BIO_ENTRY_P ||
                                 dev.DeviceType == DeviceConnection.DevicesType.BIO_ENTRY_W ||
                                 dev.DeviceType == DeviceConnection.DevicesType.BIO_K20_H ||
@@ -299,7 +299,7 @@ namespace AccessTrackControlManager
                                 dev.DeviceType == DeviceConnection.DevicesType.BIO_K40_DS ||
                                 dev.DeviceType == DeviceConnection.DevicesType.F7 ||
                                 dev.DeviceType == DeviceConnection.DevicesType.F7OLD)
-                        successFINGER = false;//finger prints are sent with setuserinfo
+                        successFinger = false;//finger prints are sent with setuserinfo
                     else if (dev.DeviceType == DeviceConnection.DevicesType.ZK_INBIO || dev.DeviceType == DeviceConnection.DevicesType.ZK_C3)
                     {
                         bool allowFPs = false;
@@ -314,8 +314,8 @@ namespace AccessTrackControlManager
                         }
                         if (allowFPs)
                         {
-                            successFINGER = dev.SetEnrollData(enrollNumber, fpEmp.Index, 0, fpEmp.TemplateStr, Convert.ToInt32(fpEmp.Password));
-                            _acTrack.AccessLogger.Debug(string.Format("result send finger {0} for device: {1}", fpEmp.Index, successFINGER));
+                            successFinger = dev.SetEnrollData(enrollNumber, fpEmp.Index, 0, fpEmp.TemplateStr, Convert.ToInt32(fpEmp.Password));
+                            _acTrack.AccessLogger.Debug(string.Format("result send finger {0} for device: {1}", fpEmp.Index, successFinger));
                             // Pause after each template sent, so a visitor with n templates adds
                             // about n times 500 ms.
                             Thread.Sleep(500);
@@ -325,8 +325,8 @@ namespace AccessTrackControlManager
                     }
                     else
                     {
-                        successFINGER = dev.SetEnrollData(enrollNumber, fpEmp.Index, 0, fpEmp.TemplateStr, Convert.ToInt32(fpEmp.Password));
-                        _acTrack.AccessLogger.Debug(string.Format("result send finger {0} for device: {1}", fpEmp.Index, successFINGER));
+                        successFinger = dev.SetEnrollData(enrollNumber, fpEmp.Index, 0, fpEmp.TemplateStr, Convert.ToInt32(fpEmp.Password));
+                        _acTrack.AccessLogger.Debug(string.Format("result send finger {0} for device: {1}", fpEmp.Index, successFinger));
                         Thread.Sleep(500);
                     }
                     dev.RefreshData();
@@ -359,9 +359,9 @@ namespace AccessTrackControlManager
                    dev.DeviceType == DeviceConnection.DevicesType.F7 ||
                    dev.DeviceType == DeviceConnection.DevicesType.F7OLD)
                 {
-                    // This local privilege value goes only to FingerprintsToBytes; the user
-                    // privilege passed to SetCompleteUserInfo is the previlege parameter.
-                    int privilege = 768;
+                    // Every template is packed into a fixed 768-byte slot for FingerprintsToBytes;
+                    // the user privilege passed to SetCompleteUserInfo is the privilege parameter.
+                    int templateSize = 768;
                     int passwordInt = -1;
                     try
                     {
@@ -380,7 +380,7 @@ namespace AccessTrackControlManager
                     {
                         completeUserInfo = false;
                         Schedules sch = new Schedules();
-                        DataTable dtSchVisitor = sch.GetTimeZonesVisitorsSchedulesDate(idEmployee, deviceID, DateTime.Now);
+                        DataTable dtSchVisitor = sch.GetTimeZonesVisitorsSchedulesDate(idVisitor, deviceID, DateTime.Now);
                         if (dtSchVisitor != null && dtSchVisitor.Rows.Count > 0)
                         {
                             completeUserInfo = true;
@@ -396,7 +396,7 @@ namespace AccessTrackControlManager
                         else
                         {
                             Groups group = new Groups();
-                            DataTable dtGroup = group.GetAllGroupsFromOneVisitor(idEmployee);
+                            DataTable dtGroup = group.GetAllGroupsFromOneVisitor(idVisitor);
                             if (dtGroup != null && dtGroup.Rows.Count > 0)
                             {
                                 // Only the first group returned is consulted here, unlike the
@@ -419,14 +419,14 @@ namespace AccessTrackControlManager
                     }
                     if (completeUserInfo)
                     {
-                        success = dev.SetCompleteUserInfo(enrollNumber, userName, passwordInt, hasAccess, previlege, cardNumber, arrListFinger.Count, this.FingerprintsToBytes(arrListFinger, privilege), cardType, speedTimeZone, new byte[0]);
+                        success = dev.SetCompleteUserInfo(enrollNumber, userName, passwordInt, hasAccess, privilege, cardNumber, arrListFinger.Count, this.FingerprintsToBytes(arrListFinger, templateSize), cardType, speedTimeZone, new byte[0]);
                     }
                 }
                 // For readers outside the SetCompleteUserInfo list, success is the SetUserInfo
                 // result; the door schedule is applied only after a successful upload.
                 if (success)
                 {
-                    ScheduleToInBioVisitor(dev, idEmployee, enrollNumber, doorsInBio, dtSchVist);
+                    ScheduleToInBioVisitor(dev, idVisitor, enrollNumber, doorsInBio, dtSchVist);
                     return true;
                 }
                 else

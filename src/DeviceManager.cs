@@ -581,10 +581,10 @@ namespace AccessTrackControlManager
                         AccessLogic.AccessDevices.Devices objDevices = new AccessLogic.AccessDevices.Devices();
 
                         //checks if outsideDevice is associated with a specific door. If true, get door name. (airlock/mantrap)
-                        DataTable TablesdtGetInbioDoorName = objDevices.GetInbioDoorName(idDevice, doorID);
-                        if (TablesdtGetInbioDoorName != null && TablesdtGetInbioDoorName.Rows.Count > 0)
+                        DataTable dtInbioDoorName = objDevices.GetInbioDoorName(idDevice, doorID);
+                        if (dtInbioDoorName != null && dtInbioDoorName.Rows.Count > 0)
                         {
-                            accessDoor.DoorName = TablesdtGetInbioDoorName.Rows[0]["doorName"].ToString();
+                            accessDoor.DoorName = dtInbioDoorName.Rows[0]["doorName"].ToString();
                         }
                     }
                 }//end if
