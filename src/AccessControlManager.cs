@@ -59,12 +59,10 @@ namespace AccessTrackControlManager
                 //check empty area antipassback
                 if (_acTrack.Param.IsAntiPassbackReset)
                 {
-                    DateTime timeToReset = DateTime.Now;
-                    string tmpTime = _acTrack.Param.AntiPassbackTime;
                     // Only hour and minute of the configured reset time are used. The string is
                     // parsed with the current culture, and a parse failure goes to the catch,
                     // which also skips the reconnect check for that tick.
-                    timeToReset = Convert.ToDateTime(tmpTime);
+                    DateTime timeToReset = Convert.ToDateTime(_acTrack.Param.AntiPassbackTime);
 
                     if (DateTime.Now.Hour == timeToReset.Hour && DateTime.Now.Minute == timeToReset.Minute)
                     {
@@ -176,7 +174,7 @@ namespace AccessTrackControlManager
                         if (deviceConnection.Enable)
                         {
                             //update device
-                            bool result = _deviceManager.DeleteUsers(deviceKey, Convert.ToInt32(number), out message);
+                            bool result = _deviceManager.DeleteUsers(deviceKey, number, out message);
                             _acTrack.AccessLogger.Debug(String.Format("Result of delete number {0} From device {1}: {2}", number, deviceConnection.Name, result));
                         }
                     }
@@ -200,12 +198,12 @@ namespace AccessTrackControlManager
                         if (deviceConnection.Enable)
                         {
                             //update device
-                            bool result = _deviceManager.SetUserDevice(deviceKey, Convert.ToInt32(number), 
-                                                    Convert.ToBoolean(true), 
-                                                    Convert.ToBoolean(true), 
-                                                    Convert.ToBoolean(true), 
-                                                    Convert.ToBoolean(false), 
-                                                    Convert.ToBoolean(true), 0, 15);
+                            bool result = _deviceManager.SetUserDevice(deviceKey, number, 
+                                                    true, 
+                                                    true, 
+                                                    true, 
+                                                    false, 
+                                                    true, 0, 15);
                             _acTrack.AccessLogger.Debug(String.Format("Result of reactivate number {0} From device {1}: {2}", number, deviceConnection.Name, result));
                         }
                     }
@@ -456,14 +454,14 @@ namespace AccessTrackControlManager
 
                                     _deviceManager.SetUserDevice(
                                                 idDevice,
-                                                Convert.ToInt32(number),
-                                                Convert.ToBoolean(password),
-                                                Convert.ToBoolean(card),
-                                                Convert.ToBoolean(fingerprint),
-                                                Convert.ToBoolean(face),
-                                                Convert.ToBoolean(defSchedule),
-                                                Convert.ToInt32(privilege),
-                                                Convert.ToInt32(schedule));
+                                                number,
+                                                password,
+                                                card,
+                                                fingerprint,
+                                                face,
+                                                defSchedule,
+                                                privilege,
+                                                schedule);
 
                                 }
                             }
@@ -714,13 +712,13 @@ namespace AccessTrackControlManager
                             // index throws into the outer catch, which stops the whole batch, and
                             // this row and the ones after it are not updated.
                             string[] param = command.Split('|');
-                            string multicard_Number = param[0].ToString();
-                            string multicard_UserNumber = param[1].ToString();
-                            string multicard_FUNKEY = param[2].ToString();
-                            string multicard_LockSetting = param[3].ToString();
-                            string multicard_Privilege = param[4].ToString();
-                            string multicard_VerifyType = param[5].ToString();
-                            string multicard_CardID = param[6].ToString();
+                            string multicard_Number = param[0];
+                            string multicard_UserNumber = param[1];
+                            string multicard_FUNKEY = param[2];
+                            string multicard_LockSetting = param[3];
+                            string multicard_Privilege = param[4];
+                            string multicard_VerifyType = param[5];
+                            string multicard_CardID = param[6];
 
                             if (_deviceManager.AddInbioMultiCard(idDevices,
                                 multicard_Number,
@@ -754,7 +752,7 @@ namespace AccessTrackControlManager
                         }
                         else if (commandType == AccessLogic.Parameters.oidCommandsEnrollUsers)
                         {
-                            byte[] m = _deviceManager.StartEnroll(idDevices);
+                            _deviceManager.StartEnroll(idDevices);
                             int userNumber = Convert.ToInt32(command);
 
                             success = 1;
@@ -1541,7 +1539,7 @@ namespace AccessTrackControlManager
                 // follows.
                 if (idVisitorCardRequisition != "-1")
                 {
-                    cr.UpdateVisitorRfidCardRequisiton(idVisitorCardRequisition.ToString(), idVisitor);
+                    cr.UpdateVisitorRfidCardRequisiton(idVisitorCardRequisition, idVisitor);
 
                     // A new zero account is opened only when the charge succeeds and the old
                     // account closes.

@@ -87,9 +87,9 @@ namespace AccessTrackControlManager
 
                             // Own card number and custom id default to 0; they stay 0 when the
                             // employee has no active card.
-                            int emplcardNumberOwn = Convert.ToInt32(0);
-                            UInt32 emplCardNumber = Convert.ToUInt32(0);
-                            int emplCustomid = Convert.ToInt32(0);
+                            int emplcardNumberOwn = 0;
+                            UInt32 emplCardNumber = 0;
+                            int emplCustomid = 0;
 
                             bool emplIsEnable = Convert.ToBoolean(dtEmployeesFromDB.Rows[0]["enable"]);
                             bool accessGranted = Convert.ToBoolean(dtEmployeesFromDB.Rows[0]["hasAccess"]);
@@ -264,8 +264,7 @@ namespace AccessTrackControlManager
                             }
                             catch (Exception ex)
                             {
-                                log4net.ILog m_log4net = _acTrack.AccessLogger;
-                                m_log4net.Debug("", ex);
+                                _acTrack.AccessLogger.Debug("", ex);
                             }
                         }
 
@@ -336,8 +335,7 @@ VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{
                     }
                     catch (Exception ex)
                     {
-                        log4net.ILog m_log4net = _acTrack.AccessLogger;
-                        m_log4net.Debug("", ex);
+                        _acTrack.AccessLogger.Debug("", ex);
                     }
                     dc.StartRealTimeReads();
 
@@ -378,7 +376,7 @@ VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{
                         // leaves that flag false.
                         try
                         {
-                            getFingerPrints = (devices.IsGetFingerPrintsSet(devices.GetAllDevices(), deviceID));
+                            getFingerPrints = devices.IsGetFingerPrintsSet(devices.GetAllDevices(), deviceID);
                         }
                         catch (Exception ex)
                         {
@@ -387,7 +385,7 @@ VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{
                         bool getFaces = false;
                         try
                         {
-                            getFaces = (devices.IsGetFacesSet(devices.GetAllDevices(), deviceID));
+                            getFaces = devices.IsGetFacesSet(devices.GetAllDevices(), deviceID);
                         }
                         catch (Exception ex)
                         {
@@ -397,7 +395,7 @@ VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{
                         bool getPalms = false;
                         try
                         {
-                            getPalms = (devices.IsGetPalmSet(devices.GetAllDevices(), deviceID));
+                            getPalms = devices.IsGetPalmSet(devices.GetAllDevices(), deviceID);
                         }
                         catch (Exception ex)
                         {
@@ -812,7 +810,7 @@ VALUES ('{0}', '{1}', '{2}', '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{
                     // Expects eight ';'-separated fields: three booleans, then proxId key,
                     // combined key, prompt, alert code and auto-enrol seconds. Fewer fields, or a
                     // parse error, return false without applying anything.
-                    string[] values = (parameters.Split(';'));
+                    string[] values = parameters.Split(';');
 
                     if(values.Length > 7)
                     {

@@ -36,7 +36,7 @@ namespace AccessTrackControlManager
             {
                 try
                 {
-                    if (_deviceList.ContainsKey(deviceID) == true)
+                    if (_deviceList.ContainsKey(deviceID))
                     {
                         DeviceConnection currentDevice = (DeviceConnection)_deviceList[deviceID];
 
@@ -124,7 +124,7 @@ namespace AccessTrackControlManager
 
                                     if (dtCardRFID.Rows.Count > 1)
                                     {
-                                        int length = dtCardRFID.Rows[shortestCard]["number"].ToString().Length; ;
+                                        int length = dtCardRFID.Rows[shortestCard]["number"].ToString().Length;
 
                                         for (int i = shortestCard + 1; i < dtCardRFID.Rows.Count; i++)
                                         {
@@ -246,8 +246,8 @@ namespace AccessTrackControlManager
 
 
 
-                        // Get if device support refreshData command
-                        bool supportRefreshData = currentDevice.RefreshData();
+                        // Refreshes the terminal's data where the terminal supports it
+                        currentDevice.RefreshData();
 
 
                         string startDate = "";
@@ -350,8 +350,8 @@ namespace AccessTrackControlManager
                             }
 
                             _acTrack.AccessLogger.Debug("sucessSetingUserInfo " + sucessSetingUserInfo);
-                            // Check if device support refreshData command
-                            supportRefreshData = currentDevice.RefreshData();
+                            // Refreshes the terminal's data where the terminal supports it
+                            currentDevice.RefreshData();
 
 
 
@@ -404,8 +404,8 @@ namespace AccessTrackControlManager
                             }
 
 
-                            // Check if device support refreshData command
-                            supportRefreshData = currentDevice.RefreshData();
+                            // Refreshes the terminal's data where the terminal supports it
+                            currentDevice.RefreshData();
 
 
                         }
@@ -714,7 +714,6 @@ namespace AccessTrackControlManager
                                 DataTable dtSchedules2 = s2.GetTimeZonesEmployeesSchedulesFromEmployeeAndDeviceAndDate(idEmp, System.DateTime.Now, deviceID);
                                 if ((dtSchedules2 != null && dtSchedules2.Rows.Count > 0))
                                 {
-                                    AccessTimeZone tz = new AccessTimeZone();
                                     idTimeZone = dtSchedules2.Rows[0]["idTimeZones"].ToString();
                                 }
                                 if (idTimeZone != "")

@@ -69,7 +69,7 @@ namespace AccessTrackControlManager
                                 // Only the first schedule row is used; the reader receives the
                                 // time zone number, not its database id.
                                 acTimeZone.LoadAccessTimeZone(idTimeZones);
-                                bool success = dev.SetUserAuthorize(enrollNumber.ToString(), acTimeZone.NumberTimeZones.ToString(), (int)doorsInBio);
+                                dev.SetUserAuthorize(enrollNumber.ToString(), acTimeZone.NumberTimeZones.ToString(), doorsInBio);
                             }
                         }
                     }
@@ -105,7 +105,7 @@ namespace AccessTrackControlManager
                             if (doorsInBio != 0)
                             {
                                 acTimeZone.LoadAccessTimeZone(idTimeZones);
-                                bool success = dev.SetUserAuthorize(enrollNumber.ToString(), acTimeZone.NumberTimeZones.ToString(), (int)doorsInBio);
+                                dev.SetUserAuthorize(enrollNumber.ToString(), acTimeZone.NumberTimeZones.ToString(), doorsInBio);
                             }
                         }
                     }

@@ -466,14 +466,14 @@ namespace AccessTrackControlManager
             string defaultLCDMessage = String.Empty;
             if (_devicesKeyManagers != null && _devicesKeyManagers.ContainsKey(commonIdDevice))
             {
-                defaultLCDMessage = (((KeyboardManager)_devicesKeyManagers[commonIdDevice]).DefaultLCDMessage);
+                defaultLCDMessage = ((KeyboardManager)_devicesKeyManagers[commonIdDevice]).DefaultLCDMessage;
             }
 
             bool empExists = true;
 
             // -1 means no enrolled user. The door is denied and an anonymous "access denied"
             // movement is broadcast. Nothing is registered for an employee or a visitor.
-            if (enrollNumber == (-1))
+            if (enrollNumber == -1)
             {
                 _acTrack.AccessLogger.Warn("HasEmployeeAccess : Employee nr -1 dont exist! ");
                 _acTrack.Devs.DenyAccess(idDevice, objDevice, accessDoor.RelayDenyNumber);
@@ -774,7 +774,7 @@ namespace AccessTrackControlManager
 
             if (_devicesKeyManagers != null && _devicesKeyManagers.ContainsKey(commonIdDevice))
             {
-                defaultLCDMessage = (((KeyboardManager)_devicesKeyManagers[commonIdDevice]).DefaultLCDMessage);
+                defaultLCDMessage = ((KeyboardManager)_devicesKeyManagers[commonIdDevice]).DefaultLCDMessage;
             }
 
             // Passed in the position of mustCheckAccessSchedules in the callee.
@@ -892,8 +892,6 @@ namespace AccessTrackControlManager
             objVis.CardReq = cardReq;
 
             message = new TCP_Messages.ServerToClientMessages.OnlineMoviments_SC();
-
-            VisitorMoviments objVisMoviments = new VisitorMoviments();
 
             // A parking controller overrides a valid ticket once occupation is strictly above
             // capacity. For example, 50 cars with a capacity of 50 still passes, and 51 is denied.
